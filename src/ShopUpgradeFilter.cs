@@ -41,9 +41,9 @@ internal static class ShopUpgradeFilter
         }
         // Must run inside every sharing prefix/postfix, including separate Harmony instances.
         var prefix = new HarmonyMethod(typeof(ShopUpgradeFilter), nameof(Before)) { priority = Priority.Last };
-        var postfix = new HarmonyMethod(typeof(ShopUpgradeFilter), nameof(After)) { priority = Priority.First };
-        harmony.Patch(scan, prefix: prefix, postfix: postfix);
-        harmony.Patch(stand, prefix: prefix, postfix: postfix);
+        var finalizer = new HarmonyMethod(typeof(ShopUpgradeFilter), nameof(After)) { priority = Priority.First };
+        harmony.Patch(scan, prefix: prefix, finalizer: finalizer);
+        harmony.Patch(stand, prefix: prefix, finalizer: finalizer);
     }
 
     private static void Before(MethodBase __originalMethod)
