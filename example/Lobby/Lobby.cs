@@ -14,6 +14,7 @@ public sealed class Lobby
     private readonly RoomServer _server = new();
     private readonly Dictionary<string, Game> _games = new();
     private readonly List<string> _printed = new();
+    private int _nextItem = 5000;
     private readonly TextWriter _output;
     public string Data { get; }
 
@@ -41,15 +42,26 @@ public sealed class Lobby
                         foreach (var game in _games.Values.ToArray()) game.Call("UnityEngine", "UnityEngine.Frame", "Step", FrameSeconds);
                     break;
                 case "levels": Levels(Get(words[1]), rest); break;
+                case "buy":
+                    Get(words[1]);
+                    _nextItem++;
+                    foreach (var game in _games.Values) game.Call("Assembly-CSharp", "GameDirector", "Buy", SteamId(words[1]), rest, _nextItem);
+                    break;
+                case "shop":
+                    foreach (var item in (List<string>)Get(words[1]).Call("Assembly-CSharp", "ShopManager", "Stock")) Print(words[1] + " | shop: " + item);
+                    break;
+                case "stand": Print(words[1] + " | stand: " + Get(words[1]).Call("Assembly-CSharp", "UpgradeStand", "Reroll")); break;
+                case "save": Get(words[1]).Call("Assembly-CSharp", "GameDirector", "Save"); break;
+                case "load": Get(words[1]).Call("Assembly-CSharp", "GameDirector", "Load"); break;
                 case "screen":
                     foreach (var text in ((List<string>)Get(words[1]).Read("UnityEngine", "UnityEngine.GUI", "Drawn")).Distinct()) Print(words[1] + " | " + text);
                     break;
                 default: Print("unknown command: " + words[0]); break;
             }
         }
-        catch (Exception e) when (e is LobbyException or IndexOutOfRangeException)
+        catch (Exception e)
         {
-            Print("error: " + (e is LobbyException ? e.Message : "missing argument"));
+            Print("error: " + (e is IndexOutOfRangeException ? "missing argument" : e.GetBaseException().Message));
         }
         return new List<string>(_printed);
     }

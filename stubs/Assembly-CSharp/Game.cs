@@ -1,6 +1,8 @@
 // Stand-in of the game's own types that the plugin names, with the game's behaviour in its
 // plainest form: levels live in StatsManager and change only when this game's code changes them.
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Photon.Pun;
 using TMPro;
@@ -16,7 +18,22 @@ public class StatsManager : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        foreach (var id in PunManager.Upgrades.Keys) dictionaryOfDictionaries["playerUpgrade" + id] = new Dictionary<string, int>();
+        foreach (var id in PunManager.Upgrades.Keys)
+        {
+            dictionaryOfDictionaries["playerUpgrade" + id] = new Dictionary<string, int>();
+            // Map Player Count is one-and-done; Death Head Battery stops at two purchases.
+            AddItem(id, 3, id is "MapPlayerCount" or "DeathHeadBattery", id == "MapPlayerCount" ? 1 : 2);
+        }
+    }
+
+    public void AddItem(string id, int inShop, bool maxPurchase = false, int maxPurchaseAmount = 0)
+    {
+        var name = "Item Upgrade " + GameDirector.Spaced(id);
+        itemDictionary[name] = new Item
+        {
+            name = name, itemType = SemiFunc.itemType.item_upgrade, maxAmountInShop = inShop,
+            maxPurchase = maxPurchase, maxPurchaseAmount = maxPurchaseAmount
+        };
     }
 
     public Dictionary<string, int> FetchPlayerUpgrades(string steamId)
@@ -33,7 +50,20 @@ public class StatsManager : MonoBehaviour
         itemsPurchased.Clear();
     }
 
-    public void LoadGame(string fileName, List<string> playerNames) { }
+    public void SaveGame(string fileName)
+    {
+        Directory.CreateDirectory(GameDirector.SaveFolder);
+        File.WriteAllLines(Path.Combine(GameDirector.SaveFolder, fileName),
+            dictionaryOfDictionaries.SelectMany(d => d.Value.Select(level => $"{d.Key}\t{level.Key}\t{level.Value}")));
+    }
+
+    public void LoadGame(string fileName, List<string> playerNames)
+    {
+        foreach (var levels in dictionaryOfDictionaries.Values) levels.Clear();
+        foreach (var line in File.ReadAllLines(Path.Combine(GameDirector.SaveFolder, fileName)))
+            if (line.Split('\t') is [var key, var steamId, var level] && dictionaryOfDictionaries.TryGetValue(key, out var levels))
+                levels[steamId] = int.Parse(level);
+    }
 }
 
 public class PunManager : MonoBehaviour
@@ -96,11 +126,37 @@ public static class SemiFunc
     public static int StatGetItemsPurchased(string itemName) => StatsManager.instance.itemsPurchased.TryGetValue(itemName, out var n) ? n : 0;
 }
 
-/// <summary>Starts the game's managers and keeps one avatar per player in the room.</summary>
+/// <summary>Starts the game's managers, keeps one avatar per player in the room and runs purchases.</summary>
 public class GameDirector : MonoBehaviour
 {
     internal static readonly List<PlayerAvatar> Avatars = new();
     internal static string SaveFolder;
+    /// <summary>Per upgrade id: adds the upgrade's callback to an item and returns what the item runs.</summary>
+    public static readonly Dictionary<string, Func<GameObject, Action>> Callbacks = new();
+
+    internal static string Spaced(string id) =>
+        string.Concat(id.Select((c, i) => i > 0 && char.IsUpper(c) && char.IsLower(id[i - 1]) ? " " + c : c.ToString()));
+
+    /// <summary>The buyer's upgrade item is switched on and used; every game runs this for the same item.</summary>
+    public static void Buy(string steamId, string upgrade, int viewId)
+    {
+        Sync();
+        var item = new GameObject("Item Upgrade " + Spaced(upgrade));
+        item.AddComponent<PhotonView>().ViewID = viewId;
+        var toggle = item.AddComponent<ItemToggle>();
+        toggle.toggleState = true;
+        toggle.playerTogglePhotonID = SemiFunc.PlayerAvatarGetFromSteamID(steamId).photonView.ViewID;
+        var use = item.AddComponent<ItemUpgrade>();
+        use.upgradeEvent = Callbacks[upgrade](item);
+        var bought = StatsManager.instance.itemsPurchased;
+        bought[item.name] = SemiFunc.StatGetItemsPurchased(item.name) + 1;
+        use.PlayerUpgrade();
+        Destroy(item);
+    }
+
+    public static void Save() => StatsManager.instance.SaveGame("run.txt");
+
+    public static void Load() => StatsManager.instance.LoadGame("run.txt", new List<string>());
 
     public static void Boot(string saveFolder)
     {
@@ -109,9 +165,16 @@ public class GameDirector : MonoBehaviour
         managers.AddComponent<StatsManager>();
         managers.AddComponent<PunManager>();
         managers.AddComponent<GameDirector>();
+        foreach (var upgrade in PunManager.Upgrades)
+        {
+            var type = typeof(GameDirector).Assembly.GetType(upgrade.Value);
+            Callbacks[upgrade.Key] = item => (Action)Delegate.CreateDelegate(typeof(Action), item.AddComponent(type), "Upgrade");
+        }
     }
 
-    private void Update()
+    private void Update() => Sync();
+
+    private static void Sync()
     {
         var players = PhotonNetwork.PlayerList;
         foreach (var gone in Avatars.Where(a => a != null && !players.Contains(a.photonView.Owner)).ToArray()) Destroy(gone.gameObject);
@@ -131,7 +194,7 @@ public class GameDirector : MonoBehaviour
     }
 }
 
-public class Item : Object
+public class Item : UnityEngine.Object
 {
     public SemiFunc.itemType itemType;
     public bool maxPurchase;
@@ -147,19 +210,58 @@ public class ItemToggle : MonoBehaviour
 public class ItemUpgrade : MonoBehaviour
 {
     public bool isPlayerUpgrade = true;
-    public void PlayerUpgrade() { }
+    public Action upgradeEvent;
+
+    public void PlayerUpgrade() => upgradeEvent();
 }
 
+// The item callbacks: each raises the level of the player who switched the item on.
+public class ItemUpgradeDeathHeadBattery : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradeDeathHeadBattery(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
+public class ItemUpgradeMapPlayerCount : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradeMapPlayerCount(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerCrouchRest : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerCrouchRest(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerEnergy : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerEnergy(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerExtraJump : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerExtraJump(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerGrabRange : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerGrabRange(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerGrabStrength : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerGrabStrength(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerGrabThrow : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerThrowStrength(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerHealth : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerHealth(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerSprintSpeed : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerSprintSpeed(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerTumbleClimb : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerTumbleClimb(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerTumbleLaunch : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerTumbleLaunch(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerTumbleWings : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerTumbleWings(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
+
+/// <summary>Stocks the shop: each upgrade item with purchases left, up to its shop amount less those bought.</summary>
 public class ShopManager : MonoBehaviour
 {
-    public void GetAllItemsFromStatsManager() { }
+    public static List<string> Stock() => new GameObject("Shop").AddComponent<ShopManager>().GetAllItemsFromStatsManager();
+
+    public List<string> GetAllItemsFromStatsManager()
+    {
+        var stocked = new List<string>();
+        foreach (var item in StatsManager.instance.itemDictionary.Values)
+            if (UpgradeStand.Allowed(item)) stocked.Add(item.name + " x" + (item.maxAmountInShop - SemiFunc.StatGetItemsPurchased(item.name)));
+        return stocked;
+    }
 }
 
+/// <summary>Rerolls one upgrade that the shop's rule allows, weighted by the copies left.</summary>
 public class UpgradeStand : MonoBehaviour
 {
-    public void GetWeightedUpgradeExcluding() { }
-}
+    private static readonly Random Roll = new();
 
+    internal static bool Allowed(Item item) =>
+        item.itemType == SemiFunc.itemType.item_upgrade && item.maxAmountInShop > SemiFunc.StatGetItemsPurchased(item.name) &&
+        !(item.maxPurchase && SemiFunc.StatGetItemsPurchased(item.name) >= item.maxPurchaseAmount);
+
+    public static string Reroll() => new GameObject("Upgrade stand").AddComponent<UpgradeStand>().GetWeightedUpgradeExcluding(new List<Item>())?.name ?? "nothing";
+
+    public Item GetWeightedUpgradeExcluding(List<Item> excluded)
+    {
+        var allowed = StatsManager.instance.itemDictionary.Values.Where(i => Allowed(i) && !excluded.Contains(i)).ToList();
+        int ticket = Roll.Next(allowed.Sum(i => i.maxAmountInShop - SemiFunc.StatGetItemsPurchased(i.name)) + 1);
+        return allowed.FirstOrDefault(i => (ticket -= i.maxAmountInShop - SemiFunc.StatGetItemsPurchased(i.name)) <= 0);
+    }
+}
 /// <summary>The upgrade panel: one line per upgrade the local player holds.</summary>
 public class StatsUI : MonoBehaviour
 {
@@ -178,6 +280,5 @@ public class StatsUI : MonoBehaviour
         upgradesText.text = string.Join("\n", levels.Where(l => l.Value > 0).Select(l => GetUpgradeDisplayName(l.Key) + ": " + l.Value));
     }
 
-    public string GetUpgradeDisplayName(string key) =>
-        string.Concat(key.Substring("playerUpgrade".Length).Select((c, i) => i > 0 && char.IsUpper(c) ? " " + c : c.ToString()));
+    public string GetUpgradeDisplayName(string key) => GameDirector.Spaced(key.Substring("playerUpgrade".Length));
 }
