@@ -42,7 +42,7 @@ public class StartTests
     {
         var lines = Run(new Lobby.Lobby(), "host alice vanilla\njoin bob\nwait 11");
         Assert.Equal(1, Count(lines, "bob", "Waiting for host upgrade settings"));
-        Assert.Empty(Run(new Lobby.Lobby(), "host alice\njoin bob\nwait 11").Where(l => l.Contains("Waiting for host")));
+        Assert.DoesNotContain(Run(new Lobby.Lobby(), "host alice\njoin bob\nwait 11"), l => l.Contains("Waiting for host"));
     }
 
     [Fact]

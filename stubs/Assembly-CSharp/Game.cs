@@ -216,19 +216,24 @@ public class ItemUpgrade : MonoBehaviour
 }
 
 // The item callbacks: each raises the level of the player who switched the item on.
-public class ItemUpgradeDeathHeadBattery : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradeDeathHeadBattery(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
-public class ItemUpgradeMapPlayerCount : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradeMapPlayerCount(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
-public class ItemUpgradePlayerCrouchRest : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerCrouchRest(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
-public class ItemUpgradePlayerEnergy : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerEnergy(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
-public class ItemUpgradePlayerExtraJump : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerExtraJump(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
-public class ItemUpgradePlayerGrabRange : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerGrabRange(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
-public class ItemUpgradePlayerGrabStrength : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerGrabStrength(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
-public class ItemUpgradePlayerGrabThrow : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerThrowStrength(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
-public class ItemUpgradePlayerHealth : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerHealth(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
-public class ItemUpgradePlayerSprintSpeed : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerSprintSpeed(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
-public class ItemUpgradePlayerTumbleClimb : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerTumbleClimb(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
-public class ItemUpgradePlayerTumbleLaunch : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerTumbleLaunch(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
-public class ItemUpgradePlayerTumbleWings : MonoBehaviour { public void Upgrade() => PunManager.instance.UpgradePlayerTumbleWings(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID)), 1); }
+public class UpgradeCallback : MonoBehaviour
+{
+    protected ItemToggle toggle;
+    protected void Awake() => toggle = GetComponent<ItemToggle>();
+}
+public class ItemUpgradeDeathHeadBattery : UpgradeCallback { public void Upgrade() => PunManager.instance.UpgradeDeathHeadBattery(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(toggle.playerTogglePhotonID)), 1); }
+public class ItemUpgradeMapPlayerCount : UpgradeCallback { public void Upgrade() => PunManager.instance.UpgradeMapPlayerCount(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(toggle.playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerCrouchRest : UpgradeCallback { public void Upgrade() => PunManager.instance.UpgradePlayerCrouchRest(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(toggle.playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerEnergy : UpgradeCallback { public void Upgrade() => PunManager.instance.UpgradePlayerEnergy(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(toggle.playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerExtraJump : UpgradeCallback { public void Upgrade() => PunManager.instance.UpgradePlayerExtraJump(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(toggle.playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerGrabRange : UpgradeCallback { public void Upgrade() => PunManager.instance.UpgradePlayerGrabRange(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(toggle.playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerGrabStrength : UpgradeCallback { public void Upgrade() => PunManager.instance.UpgradePlayerGrabStrength(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(toggle.playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerGrabThrow : UpgradeCallback { public void Upgrade() => PunManager.instance.UpgradePlayerThrowStrength(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(toggle.playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerHealth : UpgradeCallback { public void Upgrade() => PunManager.instance.UpgradePlayerHealth(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(toggle.playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerSprintSpeed : UpgradeCallback { public void Upgrade() => PunManager.instance.UpgradePlayerSprintSpeed(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(toggle.playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerTumbleClimb : UpgradeCallback { public void Upgrade() => PunManager.instance.UpgradePlayerTumbleClimb(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(toggle.playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerTumbleLaunch : UpgradeCallback { public void Upgrade() => PunManager.instance.UpgradePlayerTumbleLaunch(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(toggle.playerTogglePhotonID)), 1); }
+public class ItemUpgradePlayerTumbleWings : UpgradeCallback { public void Upgrade() => PunManager.instance.UpgradePlayerTumbleWings(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarGetFromPhotonID(toggle.playerTogglePhotonID)), 1); }
 
 /// <summary>Stocks the shop: each upgrade item with purchases left, up to its shop amount less those bought.</summary>
 public class ShopManager : MonoBehaviour
