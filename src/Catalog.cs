@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -44,7 +45,7 @@ internal sealed class UpgradeInfo
     /// <summary>
     /// The content mod's maximum level. 0 means no maximum.
     /// </summary>
-    internal int MaxLevel() => 0;
+    internal int MaxLevel() => Kind == UpgradeKind.RepoLib ? MoreInterop.MaxLevel(Registered) : 0;
 }
 
 /// <summary>
@@ -73,7 +74,25 @@ internal static class Catalog
 
     internal static void InitRepoLib(Assembly repoLib) => _repoLib = repoLib;
 
-    internal static void RefreshForDisplay() { }
+    /// <summary>
+    /// Adds the upgrades registered with REPOLib since the last call.
+    /// </summary>
+    internal static void RefreshForDisplay()
+    {
+        if (_repoLib?.GetType("REPOLib.Modules.Upgrades")?.GetProperty("PlayerUpgrades")?.GetValue(null) is not IEnumerable upgrades) return;
+        foreach (var upgrade in upgrades)
+        {
+            var key = MoreInterop.UpgradeKey(upgrade);
+            if (!ChargeLedgerModel.ValidKey(key) || Known.ContainsKey(key)) continue;
+            var owner = MoreInterop.NativeOwner(upgrade);
+            var id = key.Substring("playerUpgrade".Length);
+            Known[key] = new UpgradeInfo
+            {
+                Id = id, DisplayName = id, Kind = UpgradeKind.RepoLib, Registered = upgrade, Owner = owner,
+                Source = owner?.GetName().Name ?? "REPOLib"
+            };
+        }
+    }
 
     /// <summary>
     /// An upgrade item is named "Item Upgrade " and its upgrade's name.

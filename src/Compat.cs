@@ -207,6 +207,17 @@ namespace SharedUpgradesFix {
       return null;
     }
 
+    /// <summary>
+    /// The "Max Level" entry of the MoreUpgrades item holding this upgrade, 0 without one.
+    /// </summary>
+    internal static int MaxLevel(object registered) {
+      if(_plugin==null||registered==null||_entries==null||!(_items?.GetValue(_plugin) is System.Collections.IEnumerable items))return 0;
+      foreach(object item in items)
+        if(_playerUpgrade.GetValue(item)==registered)
+          return (_entries.GetValue(item) as System.Collections.IDictionary)?["Max Level"] is ConfigEntry<int> max?Math.Max(0,max.Value):0;
+      return 0;
+    }
+
     internal static string UpgradeKey(object upgrade) {
       if(upgrade==null)return null;
       // The field is cached from the first upgrade type seen.

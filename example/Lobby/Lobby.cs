@@ -45,7 +45,9 @@ public sealed class Lobby
                 case "buy":
                     Get(words[1]);
                     _nextItem++;
-                    foreach (var game in _games.Values) game.Call("Assembly-CSharp", "GameDirector", "Buy", SteamId(words[1]), rest, _nextItem);
+                    foreach (var game in _games.Values.OrderBy(g => g.Name != words[1]))
+                        if (!(bool)game.Call("Assembly-CSharp", "GameDirector", "Buy", SteamId(words[1]), rest, _nextItem) && game.Name == words[1])
+                            throw new LobbyException("no upgrade " + rest + " in " + words[1] + "'s game");
                     break;
                 case "shop":
                     foreach (var item in (List<string>)Get(words[1]).Call("Assembly-CSharp", "ShopManager", "Stock")) Print(words[1] + " | shop: " + item);

@@ -1,5 +1,8 @@
 // Stand-in of the game's own types that the plugin names, with the game's behaviour in its
 // plainest form: levels live in StatsManager and change only when this game's code changes them.
+// Methods the plugin patches call no member of a generic type over a game or mod type (such as
+// List<Item>): Harmony's copy of such a method resolves those members by name, once for every
+// game in the process, so each game would reach the first game's types.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,6 +17,8 @@ public class StatsManager : MonoBehaviour
     public SortedDictionary<string, Dictionary<string, int>> dictionaryOfDictionaries = new();
     public Dictionary<string, Item> itemDictionary = new();
     public Dictionary<string, int> itemsPurchased = new();
+
+    internal Item[] Items() => itemDictionary.Values.ToArray();
 
     private void Awake()
     {
@@ -137,21 +142,23 @@ public class GameDirector : MonoBehaviour
     internal static string Spaced(string id) =>
         string.Concat(id.Select((c, i) => i > 0 && char.IsUpper(c) && char.IsLower(id[i - 1]) ? " " + c : c.ToString()));
 
-    /// <summary>The buyer's upgrade item is switched on and used; every game runs this for the same item.</summary>
-    public static void Buy(string steamId, string upgrade, int viewId)
+    /// <summary>The buyer's upgrade item is switched on and used; every game runs this for the same item. False: no such upgrade here.</summary>
+    public static bool Buy(string steamId, string upgrade, int viewId)
     {
         Sync();
+        if (!Callbacks.TryGetValue(upgrade, out var callback)) return false;
         var item = new GameObject("Item Upgrade " + Spaced(upgrade));
         item.AddComponent<PhotonView>().ViewID = viewId;
         var toggle = item.AddComponent<ItemToggle>();
         toggle.toggleState = true;
         toggle.playerTogglePhotonID = SemiFunc.PlayerAvatarGetFromSteamID(steamId).photonView.ViewID;
         var use = item.AddComponent<ItemUpgrade>();
-        use.upgradeEvent = Callbacks[upgrade](item);
+        use.upgradeEvent = callback(item);
         var bought = StatsManager.instance.itemsPurchased;
         bought[item.name] = SemiFunc.StatGetItemsPurchased(item.name) + 1;
         use.PlayerUpgrade();
         Destroy(item);
+        return true;
     }
 
     public static void Save() => StatsManager.instance.SaveGame("run.txt");
@@ -243,7 +250,7 @@ public class ShopManager : MonoBehaviour
     public List<string> GetAllItemsFromStatsManager()
     {
         var stocked = new List<string>();
-        foreach (var item in StatsManager.instance.itemDictionary.Values)
+        foreach (var item in StatsManager.instance.Items())
             if (UpgradeStand.Allowed(item)) stocked.Add(item.name + " x" + (item.maxAmountInShop - SemiFunc.StatGetItemsPurchased(item.name)));
         return stocked;
     }
@@ -262,7 +269,7 @@ public class UpgradeStand : MonoBehaviour
 
     public Item GetWeightedUpgradeExcluding(List<Item> excluded)
     {
-        var allowed = StatsManager.instance.itemDictionary.Values.Where(i => Allowed(i) && !excluded.Contains(i)).ToList();
+        var allowed = StatsManager.instance.Items().Where(i => Allowed(i) && !excluded.Contains(i)).ToArray();
         int ticket = Roll.Next(allowed.Sum(i => i.maxAmountInShop - SemiFunc.StatGetItemsPurchased(i.name)) + 1);
         return allowed.FirstOrDefault(i => (ticket -= i.maxAmountInShop - SemiFunc.StatGetItemsPurchased(i.name)) <= 0);
     }

@@ -79,7 +79,7 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
     }
 
-    /// <summary>The engine's frame, run by the lobby: Start once, then Update, LateUpdate and OnGUI.</summary>
+    /// <summary>The engine's frame, run by the lobby: Start once, then FixedUpdate, Update, LateUpdate and OnGUI.</summary>
     public static class Frame
     {
         public static void Step(float seconds)
@@ -87,6 +87,7 @@ namespace UnityEngine
             Time.unscaledTime += seconds;
             GUI.Drawn.Clear();
             foreach (var b in Live()) if (!b.started) { b.started = true; b.Invoke("Start"); }
+            foreach (var b in Live()) b.Invoke("FixedUpdate");
             foreach (var b in Live()) b.Invoke("Update");
             foreach (var b in Live()) b.Invoke("LateUpdate");
             foreach (var b in Live()) b.Invoke("OnGUI");

@@ -1,0 +1,94 @@
+// Stand-in of the MoreUpgrades mod (GUID "bulletbot.moreupgrades"): its upgrades registered through
+// REPOLib, its config file, and its own sharing (host sync and team upgrades).
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx;
+using BepInEx.Configuration;
+using HarmonyLib;
+using MoreUpgrades.Classes;
+using Photon.Pun;
+using REPOLib.Modules;
+using UnityEngine;
+
+namespace MoreUpgrades
+{
+    [BepInPlugin("bulletbot.moreupgrades", "MoreUpgrades", "1.0.0")]
+    [BepInDependency("REPOLib")]
+    public class Plugin : BaseUnityPlugin
+    {
+        internal static Plugin instance;
+        private List<UpgradeItem> upgradeItems = new();
+
+        private void Awake()
+        {
+            instance = this;
+            // Each upgrade's maximum level.
+            foreach (var (name, max) in new[] { ("Map Zoom", 3), ("Item Value", 10), ("Item Resist", 10), ("Extra Life", 5) })
+            {
+                var item = new UpgradeItem { upgradeBase = new UpgradeBase { name = name }, playerUpgrade = Upgrades.RegisterUpgrade(name, 3) };
+                item.configEntries["Sync Host Upgrades"] = Config.Bind(name, "Sync Host Upgrades", false, "Every player gets the host's level.");
+                item.configEntries["Allow Team Upgrades"] = Config.Bind(name, "Allow Team Upgrades", false, "A purchase upgrades every player.");
+                item.configEntries["Max Level"] = Config.Bind(name, "Max Level", max, "The highest level of this upgrade.");
+                upgradeItems.Add(item);
+            }
+            gameObject.AddComponent<MoreUpgradesManager>();
+            new Harmony("bulletbot.moreupgrades").Patch(AccessTools.Method(typeof(REPOLibItemUpgrade), "Upgrade"),
+                prefix: new HarmonyMethod(typeof(REPOLibPatches.REPOLibItemUpgradePatch), "Upgrade"));
+        }
+
+        internal static UpgradeItem Find(string upgradeId) => instance.upgradeItems.FirstOrDefault(i => i.upgradeBase.name == upgradeId);
+        internal static UpgradeItem[] Items => instance.upgradeItems.ToArray();
+    }
+}
+
+namespace MoreUpgrades.Classes
+{
+    public class UpgradeBase
+    {
+        public string name;
+    }
+
+    public class UpgradeItem
+    {
+        public UpgradeBase upgradeBase;
+        public PlayerUpgrade playerUpgrade;
+        public Dictionary<string, ConfigEntryBase> configEntries = new();
+
+        public T GetConfig<T>(string key) => ((ConfigEntry<T>)configEntries[key]).Value;
+    }
+
+    /// <summary>Host sync: for an item with "Sync Host Upgrades" on, every player gets the host's level.</summary>
+    public class MoreUpgradesManager : MonoBehaviour
+    {
+        private void FixedUpdate()
+        {
+            if (!PhotonNetwork.IsMasterClient || SemiFunc.PlayerAvatarLocal() == null) return;
+            var host = SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarLocal());
+            foreach (var item in MoreUpgrades.Plugin.Items)
+            {
+                if (!item.GetConfig<bool>("Sync Host Upgrades")) continue;
+                foreach (var avatar in SemiFunc.PlayerGetAll().ToArray())
+                {
+                    int missing = item.playerUpgrade.GetLevel(host) - item.playerUpgrade.GetLevel(SemiFunc.PlayerGetSteamID(avatar));
+                    if (missing > 0) item.playerUpgrade.AddLevel(avatar, missing);
+                }
+            }
+        }
+    }
+}
+
+namespace MoreUpgrades.REPOLibPatches
+{
+    public static class REPOLibItemUpgradePatch
+    {
+        /// <summary>Team upgrades: for an item with "Allow Team Upgrades" on, the buyer's game upgrades every player.</summary>
+        public static bool Upgrade(REPOLibItemUpgrade __instance)
+        {
+            var item = MoreUpgrades.Plugin.Find(__instance.UpgradeId);
+            if (item == null || !item.GetConfig<bool>("Allow Team Upgrades")) return true;
+            if (SemiFunc.PlayerAvatarGetFromPhotonID(__instance.GetComponent<ItemToggle>().playerTogglePhotonID).photonView.IsMine)
+                foreach (var avatar in SemiFunc.PlayerGetAll().ToArray()) item.playerUpgrade.AddLevel(avatar, 1);
+            return false;
+        }
+    }
+}
