@@ -42,7 +42,7 @@ internal sealed class HighestSync : MonoBehaviour
     /// Null when there is no StatsManager or the reflected field is absent. Callers then skip the
     /// tick.
     /// </summary>
-    private static SortedDictionary<string, Dictionary<string, int>> Stats =>
+    internal static SortedDictionary<string, Dictionary<string, int>> Stats =>
         StatsManager.instance == null ? null
         : StatsDictionaries?.GetValue(StatsManager.instance) as SortedDictionary<string, Dictionary<string, int>>;
 
@@ -126,7 +126,7 @@ internal sealed class HighestSync : MonoBehaviour
         }
     }
 
-    private static Dictionary<string, PlayerAvatar> Players()
+    internal static Dictionary<string, PlayerAvatar> Players()
     {
         var result = new Dictionary<string, PlayerAvatar>(StringComparer.Ordinal);
         if (!PhotonNetwork.InRoom) return result;

@@ -53,6 +53,9 @@ public sealed class Lobby
                     foreach (var item in (List<string>)Get(words[1]).Call("Assembly-CSharp", "ShopManager", "Stock")) Print(words[1] + " | shop: " + item);
                     break;
                 case "stand": Print(words[1] + " | stand: " + Get(words[1]).Call("Assembly-CSharp", "UpgradeStand", "Reroll")); break;
+                case "panel":
+                    foreach (var text in ((string)Get(words[1]).Call("Assembly-CSharp", "GameDirector", "Panel")).Split('\n')) Print(words[1] + " | panel: " + text);
+                    break;
                 case "save": Get(words[1]).Call("Assembly-CSharp", "GameDirector", "Save"); break;
                 case "load": Get(words[1]).Call("Assembly-CSharp", "GameDirector", "Load"); break;
                 case "screen":

@@ -161,6 +161,13 @@ public class GameDirector : MonoBehaviour
         return true;
     }
 
+    /// <summary>Opens the upgrade panel (a fetch) unless it is open already, and returns its text.</summary>
+    public static string Panel()
+    {
+        if (StatsUI.instance == null) new GameObject("StatsUI").AddComponent<StatsUI>().Fetch();
+        return StatsUI.instance.upgradesText.text;
+    }
+
     public static void Save() => StatsManager.instance.SaveGame("run.txt");
 
     public static void Load() => StatsManager.instance.LoadGame("run.txt", new List<string>());
