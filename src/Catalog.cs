@@ -91,6 +91,7 @@ internal static class Catalog
                 Id = id, DisplayName = id, Kind = UpgradeKind.RepoLib, Registered = upgrade, Owner = owner,
                 Source = owner?.GetName().Name ?? "REPOLib"
             };
+            TeamEffectCompat.Describe(Known[key]);
         }
     }
 

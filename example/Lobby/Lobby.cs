@@ -56,6 +56,14 @@ public sealed class Lobby
                 case "panel":
                     foreach (var text in ((string)Get(words[1]).Call("Assembly-CSharp", "GameDirector", "Panel")).Split('\n')) Print(words[1] + " | panel: " + text);
                     break;
+                case "die":
+                    Get(words[1]);
+                    foreach (var game in _games.Values.OrderBy(g => g.Name != words[1])) game.Call("Assembly-CSharp", "GameDirector", "Die", SteamId(words[1]));
+                    break;
+                case "effect":
+                    var value = (float)Get(words[1]).Call("Assembly-CSharp", "GameDirector", "Effect", SteamId(words[1]), rest);
+                    Print($"{words[1]} | effect: {rest} = {value.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
+                    break;
                 case "save": Get(words[1]).Call("Assembly-CSharp", "GameDirector", "Save"); break;
                 case "load": Get(words[1]).Call("Assembly-CSharp", "GameDirector", "Load"); break;
                 case "screen":
@@ -98,7 +106,7 @@ public sealed class Lobby
         if (mods is not ["vanilla"])
             game.Call("BepInEx", "BepInEx.Bootstrap.Chainloader", "Start",
                 (object)mods.Prepend("SharedUpgradesFix").Select(Game.PathOf).ToArray());
-        game.Call("Photon", "Photon.Pun.PhotonNetwork", "JoinRoom", _server, name, SteamId(name));
+        game.Call("Assembly-CSharp", "GameDirector", "Join", _server, name, SteamId(name));
         _games[name] = game;
     }
 

@@ -114,6 +114,24 @@ public class PlayerAvatar : MonoBehaviour
 {
     public PhotonView photonView;
     public string steamID, playerName;
+    public bool deadSet;
+
+    public void PlayerDeath() => deadSet = true;
+}
+
+/// <summary>An item in the world: who holds it now, and who grabbed it last.</summary>
+public class PhysGrabObject : MonoBehaviour
+{
+    public PlayerAvatar[] playerGrabbing = new PlayerAvatar[0];
+    public PlayerAvatar lastPlayerGrabbing;
+
+    public static PhysGrabObject HeldBy(PlayerAvatar avatar)
+    {
+        var grabbed = new GameObject("Grabbed item").AddComponent<PhysGrabObject>();
+        grabbed.playerGrabbing = new[] { avatar };
+        grabbed.lastPlayerGrabbing = avatar;
+        return grabbed;
+    }
 }
 
 public static class SemiFunc
@@ -172,6 +190,24 @@ public class GameDirector : MonoBehaviour
 
     public static void Load() => StatsManager.instance.LoadGame("run.txt", new List<string>());
 
+    public static readonly Dictionary<string, Func<PlayerAvatar, float>> Effects = new();
+
+    /// <summary>Joins the room; the player's steam id goes with the player's properties.</summary>
+    public static void Join(PhotonServer.RoomServer server, string name, string steamId)
+    {
+        PhotonNetwork.JoinRoom(server, name, steamId);
+        PhotonNetwork.LocalPlayer.CustomProperties["steamID"] = steamId;
+    }
+
+    /// <summary>What the content mod's effect of the upgrade computes for this player on this game.</summary>
+    public static float Effect(string steamId, string upgrade) => Effects[upgrade](SemiFunc.PlayerAvatarGetFromSteamID(steamId));
+
+    public static void Die(string steamId)
+    {
+        Sync();
+        SemiFunc.PlayerAvatarGetFromSteamID(steamId).PlayerDeath();
+    }
+
     public static void Boot(string saveFolder)
     {
         SaveFolder = saveFolder;
@@ -201,7 +237,7 @@ public class GameDirector : MonoBehaviour
             view.Owner = player;
             var avatar = body.AddComponent<PlayerAvatar>();
             avatar.photonView = view;
-            avatar.steamID = player.UserId;
+            avatar.steamID = (string)player.CustomProperties["steamID"];
             avatar.playerName = player.NickName;
             Avatars.Add(avatar);
         }

@@ -86,6 +86,12 @@ namespace BepInEx.Configuration
             return entry;
         }
 
+        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
+        {
+            entry = _entries.TryGetValue((section, key), out var found) ? found as ConfigEntry<T> : null;
+            return entry != null;
+        }
+
         public void Reload()
         {
             string section = "";

@@ -1,5 +1,5 @@
 // Stand-in of the MoreUpgrades mod (GUID "bulletbot.moreupgrades"): its upgrades registered through
-// REPOLib, its config file, and its own sharing (host sync and team upgrades).
+// REPOLib, their effects, its config file, and its own sharing (host sync and team upgrades).
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
@@ -32,6 +32,8 @@ namespace MoreUpgrades
                 upgradeItems.Add(item);
             }
             gameObject.AddComponent<MoreUpgradesManager>();
+            GameDirector.Effects["Item Value"] = _ => 1f + 0.05f * MoreUpgradesManager.ItemValueLevel();
+            GameDirector.Effects["Item Resist"] = avatar => 0.1f * MoreUpgradesManager.ItemResistLevel(PhysGrabObject.HeldBy(avatar));
             new Harmony("bulletbot.moreupgrades").Patch(AccessTools.Method(typeof(REPOLibItemUpgrade), "Upgrade"),
                 prefix: new HarmonyMethod(typeof(REPOLibPatches.REPOLibItemUpgradePatch), "Upgrade"));
         }
@@ -60,6 +62,25 @@ namespace MoreUpgrades.Classes
     /// <summary>Host sync: for an item with "Sync Host Upgrades" on, every player gets the host's level.</summary>
     public class MoreUpgradesManager : MonoBehaviour
     {
+        /// <summary>Item Value: valuables are worth 5% more per level of the last player iterated.</summary>
+        public static int ItemValueLevel()
+        {
+            var item = MoreUpgrades.Plugin.Find("Item Value");
+            int level = 0;
+            foreach (var avatar in SemiFunc.PlayerGetAll().ToArray()) level = item.playerUpgrade.GetLevel(SemiFunc.PlayerGetSteamID(avatar));
+            return level;
+        }
+
+        /// <summary>Item Resist: 10% less damage per level of the players holding the item, or of the last grabber.</summary>
+        public static int ItemResistLevel(PhysGrabObject grabbed)
+        {
+            var item = MoreUpgrades.Plugin.Find("Item Resist");
+            if (grabbed.playerGrabbing.Length == 0) return item.playerUpgrade.GetLevel(SemiFunc.PlayerGetSteamID(grabbed.lastPlayerGrabbing));
+            int level = 0;
+            foreach (var holder in grabbed.playerGrabbing) level += item.playerUpgrade.GetLevel(SemiFunc.PlayerGetSteamID(holder));
+            return level;
+        }
+
         private void FixedUpdate()
         {
             if (!PhotonNetwork.IsMasterClient || SemiFunc.PlayerAvatarLocal() == null) return;

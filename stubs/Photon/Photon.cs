@@ -35,9 +35,12 @@ namespace Photon.Realtime
 
     public class Player
     {
-        public int ActorNumber { get; internal set; }
-        public string NickName { get; internal set; }
-        public string UserId { get; internal set; }
+        internal Actor Actor;
+        public int ActorNumber => Actor.Number;
+        public string NickName => Actor.NickName;
+        /// <summary>As in a room that does not publish user ids: only the local player's own is known.</summary>
+        public string UserId => this == Photon.Pun.PhotonNetwork.LocalPlayer ? Actor.UserId : null;
+        public Dictionary<string, object> CustomProperties => Actor.Properties;
     }
 
     public class Room
@@ -92,7 +95,7 @@ namespace Photon.Pun
         private static Player PlayerFor(Actor actor)
         {
             if (!Known.TryGetValue(actor.Number, out var player))
-                Known[actor.Number] = player = new Player { ActorNumber = actor.Number, NickName = actor.NickName, UserId = actor.UserId };
+                Known[actor.Number] = player = new Player { Actor = actor };
             return player;
         }
 

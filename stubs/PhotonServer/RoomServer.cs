@@ -9,6 +9,7 @@ namespace PhotonServer
     {
         public int Number;
         public string NickName, UserId;
+        public readonly Dictionary<string, object> Properties = new();
         internal readonly Queue<(byte Code, int Sender, object Data)> Inbox = new();
     }
 
