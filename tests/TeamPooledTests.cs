@@ -34,7 +34,7 @@ public class TeamPooledTests
         var lobby = new Lobby.Lobby();
         Cfg(lobby, "alice", Pooled);
         Run(lobby, "host alice\njoin bob\njoin carol\nwait 3");
-        Assert.Equal(new[] { "carol | panel: " }, lobby.Run("panel carol"));
+        Assert.Equal(new[] { "carol | panel: Health: 0" }, lobby.Run("panel carol"));
         Run(lobby, "buy bob Health\nbuy bob Health\nbuy carol Health\nwait 3");
         // carol's panel stayed open: it was fetched again when the total changed.
         Assert.Equal(new[] { "carol | panel: Health: 3" }, lobby.Run("panel carol"));

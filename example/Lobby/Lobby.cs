@@ -1,4 +1,6 @@
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 using System.Runtime.Loader;
 using PhotonServer;
 
@@ -12,11 +14,17 @@ public sealed class Lobby
 {
     private const float FrameSeconds = 0.1f;
     private readonly RoomServer _server = new();
+    /// <summary>The room server its games share, for a test that hands it a message directly.</summary>
+    public RoomServer Server => _server;
     private readonly Dictionary<string, Game> _games = new();
     private readonly List<string> _printed = new();
     private int _nextItem = 5000;
     private readonly TextWriter _output;
     public string Data { get; }
+
+    // The plugin falls back to any loaded assembly named REPOLib when its game has no REPOLib plugin.
+    // In one process that search would reach another game's; an idle copy loaded here comes first.
+    static Lobby() => AssemblyLoadContext.Default.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "REPOLib.dll"));
 
     public Lobby(string data = null, TextWriter output = null)
     {
@@ -105,7 +113,7 @@ public sealed class Lobby
         game.Call("Assembly-CSharp", "GameDirector", "Boot", Path.Combine(folder, "saves"));
         if (mods is not ["vanilla"])
             game.Call("BepInEx", "BepInEx.Bootstrap.Chainloader", "Start",
-                (object)mods.Prepend("SharedUpgradesFix").Select(Game.PathOf).ToArray());
+                (object)mods.Prepend("SharedUpgradesFix").Select(game.PathOf).ToArray());
         game.Call("Assembly-CSharp", "GameDirector", "Join", _server, name, SteamId(name));
         _games[name] = game;
     }
@@ -139,7 +147,28 @@ internal sealed class Game(string name) : AssemblyLoadContext(name)
         "BepInEx", "UnityEngine", "Photon", "Assembly-CSharp", "SharedUpgradesFix", "REPOLib", "MoreUpgrades", "SLRUpgradePack", "WesleysEnemies"
     };
 
-    public static string PathOf(string assembly) => Path.Combine(AppContext.BaseDirectory, assembly + ".dll");
+    private readonly string _folder = Directory.CreateTempSubdirectory("game").FullName;
+
+    /// <summary>
+    /// Harmony finds a patch method again by its module's id and token, so games in one process must
+    /// not share module ids: each game loads copies of the assemblies with an id of its own.
+    /// </summary>
+    public string PathOf(string assembly)
+    {
+        var copy = Path.Combine(_folder, assembly + ".dll");
+        if (File.Exists(copy)) return copy;
+        var bytes = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, assembly + ".dll"));
+        byte[] id;
+        using (var reader = new PEReader(new MemoryStream(bytes)))
+        {
+            var metadata = reader.GetMetadataReader();
+            id = metadata.GetGuid(metadata.GetModuleDefinition().Mvid).ToByteArray();
+        }
+        var fresh = Guid.NewGuid().ToByteArray();
+        for (int at; (at = bytes.AsSpan().IndexOf(id)) >= 0;) fresh.CopyTo(bytes, at);
+        File.WriteAllBytes(copy, bytes);
+        return copy;
+    }
 
     protected override Assembly Load(AssemblyName assembly) =>
         Own.Contains(assembly.Name) ? LoadFromAssemblyPath(PathOf(assembly.Name)) : null;

@@ -2,7 +2,8 @@
 // plainest form: levels live in StatsManager and change only when this game's code changes them.
 // Methods the plugin patches call no member of a generic type over a game or mod type (such as
 // List<Item>): Harmony's copy of such a method resolves those members by name, once for every
-// game in the process, so each game would reach the first game's types.
+// game in the process, so each game would reach the first game's types. That includes the
+// constructor of a delegate such as Func<Item, bool> that a lambda makes.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -66,8 +67,11 @@ public class StatsManager : MonoBehaviour
     {
         foreach (var levels in dictionaryOfDictionaries.Values) levels.Clear();
         foreach (var line in File.ReadAllLines(Path.Combine(GameDirector.SaveFolder, fileName)))
-            if (line.Split('\t') is [var key, var steamId, var level] && dictionaryOfDictionaries.TryGetValue(key, out var levels))
+            if (line.Split('\t') is [var key, var steamId, var level])
+            {
+                if (!dictionaryOfDictionaries.TryGetValue(key, out var levels)) dictionaryOfDictionaries[key] = levels = new Dictionary<string, int>();
                 levels[steamId] = int.Parse(level);
+            }
     }
 }
 
@@ -310,13 +314,16 @@ public class UpgradeStand : MonoBehaviour
 
     public static string Reroll() => new GameObject("Upgrade stand").AddComponent<UpgradeStand>().GetWeightedUpgradeExcluding(new List<Item>())?.name ?? "nothing";
 
-    public Item GetWeightedUpgradeExcluding(List<Item> excluded)
+    public Item GetWeightedUpgradeExcluding(List<Item> excluded) => Pick(excluded);
+
+    private static Item Pick(List<Item> excluded)
     {
         var allowed = StatsManager.instance.Items().Where(i => Allowed(i) && !excluded.Contains(i)).ToArray();
         int ticket = Roll.Next(allowed.Sum(i => i.maxAmountInShop - SemiFunc.StatGetItemsPurchased(i.name)) + 1);
         return allowed.FirstOrDefault(i => (ticket -= i.maxAmountInShop - SemiFunc.StatGetItemsPurchased(i.name)) <= 0);
     }
 }
+
 /// <summary>The upgrade panel: one line per upgrade the local player holds.</summary>
 public class StatsUI : MonoBehaviour
 {
@@ -332,7 +339,7 @@ public class StatsUI : MonoBehaviour
     public void Fetch()
     {
         var levels = StatsManager.instance.FetchPlayerUpgrades(SemiFunc.PlayerGetSteamID(SemiFunc.PlayerAvatarLocal()));
-        upgradesText.text = string.Join("\n", levels.Where(l => l.Value > 0).Select(l => GetUpgradeDisplayName(l.Key) + ": " + l.Value));
+        upgradesText.text = string.Join("\n", levels.Select(l => GetUpgradeDisplayName(l.Key) + ": " + l.Value));
     }
 
     public string GetUpgradeDisplayName(string key) => GameDirector.Spaced(key.Substring("playerUpgrade".Length));

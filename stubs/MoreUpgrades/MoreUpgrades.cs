@@ -34,12 +34,16 @@ namespace MoreUpgrades
             gameObject.AddComponent<MoreUpgradesManager>();
             GameDirector.Effects["Item Value"] = _ => 1f + 0.05f * MoreUpgradesManager.ItemValueLevel();
             GameDirector.Effects["Item Resist"] = avatar => 0.1f * MoreUpgradesManager.ItemResistLevel(PhysGrabObject.HeldBy(avatar));
-            new Harmony("bulletbot.moreupgrades").Patch(AccessTools.Method(typeof(REPOLibItemUpgrade), "Upgrade"),
+            var harmony = new Harmony("bulletbot.moreupgrades");
+            harmony.Patch(AccessTools.Method(typeof(REPOLibItemUpgrade), "Upgrade"),
                 prefix: new HarmonyMethod(typeof(REPOLibPatches.REPOLibItemUpgradePatch), "Upgrade"));
+            harmony.Patch(AccessTools.Method(typeof(PlayerAvatar), "PlayerDeath"), prefix: new HarmonyMethod(typeof(MoreUpgradesManager), "ExtraLife"));
         }
 
         internal static UpgradeItem Find(string upgradeId) => instance.upgradeItems.FirstOrDefault(i => i.upgradeBase.name == upgradeId);
         internal static UpgradeItem[] Items => instance.upgradeItems.ToArray();
+        // Arrays, for the methods other plugins patch (see the note atop the game stand-in).
+        internal static PlayerAvatar[] Players() => SemiFunc.PlayerGetAll().ToArray();
     }
 }
 
@@ -62,12 +66,21 @@ namespace MoreUpgrades.Classes
     /// <summary>Host sync: for an item with "Sync Host Upgrades" on, every player gets the host's level.</summary>
     public class MoreUpgradesManager : MonoBehaviour
     {
+        /// <summary>Extra Life: a charge revives the dying player; their own game spends it through REPOLib.</summary>
+        public static bool ExtraLife(PlayerAvatar __instance)
+        {
+            var item = MoreUpgrades.Plugin.Find("Extra Life");
+            if (item.playerUpgrade.GetLevel(__instance.steamID) <= 0) return true;
+            if (__instance.photonView.IsMine) item.playerUpgrade.AddLevel(__instance, -1);
+            return false;
+        }
+
         /// <summary>Item Value: valuables are worth 5% more per level of the last player iterated.</summary>
         public static int ItemValueLevel()
         {
             var item = MoreUpgrades.Plugin.Find("Item Value");
             int level = 0;
-            foreach (var avatar in SemiFunc.PlayerGetAll().ToArray()) level = item.playerUpgrade.GetLevel(SemiFunc.PlayerGetSteamID(avatar));
+            foreach (var avatar in MoreUpgrades.Plugin.Players()) level = item.playerUpgrade.GetLevel(SemiFunc.PlayerGetSteamID(avatar));
             return level;
         }
 
@@ -88,7 +101,7 @@ namespace MoreUpgrades.Classes
             foreach (var item in MoreUpgrades.Plugin.Items)
             {
                 if (!item.GetConfig<bool>("Sync Host Upgrades")) continue;
-                foreach (var avatar in SemiFunc.PlayerGetAll().ToArray())
+                foreach (var avatar in MoreUpgrades.Plugin.Players())
                 {
                     int missing = item.playerUpgrade.GetLevel(host) - item.playerUpgrade.GetLevel(SemiFunc.PlayerGetSteamID(avatar));
                     if (missing > 0) item.playerUpgrade.AddLevel(avatar, missing);
@@ -108,7 +121,7 @@ namespace MoreUpgrades.REPOLibPatches
             var item = MoreUpgrades.Plugin.Find(__instance.UpgradeId);
             if (item == null || !item.GetConfig<bool>("Allow Team Upgrades")) return true;
             if (SemiFunc.PlayerAvatarGetFromPhotonID(__instance.GetComponent<ItemToggle>().playerTogglePhotonID).photonView.IsMine)
-                foreach (var avatar in SemiFunc.PlayerGetAll().ToArray()) item.playerUpgrade.AddLevel(avatar, 1);
+                foreach (var avatar in MoreUpgrades.Plugin.Players()) item.playerUpgrade.AddLevel(avatar, 1);
             return false;
         }
     }

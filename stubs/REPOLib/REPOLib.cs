@@ -21,7 +21,7 @@ namespace REPOLib
         private static void OnEvent(EventData e)
         {
             if (e.Code == LevelEvent && e.CustomData is object[] { Length: 3 } data && data[0] is string id && data[1] is string steamId && data[2] is int level)
-                Upgrades.PlayerUpgrades.FirstOrDefault(u => u.UpgradeId == id)?.ApplyUpgrade(steamId, level);
+                Upgrades.Get(id)?.ApplyUpgrade(steamId, level);
         }
     }
 }
@@ -32,6 +32,8 @@ namespace REPOLib.Modules
     {
         private static readonly List<PlayerUpgrade> Registered = new();
         public static IReadOnlyList<PlayerUpgrade> PlayerUpgrades => Registered;
+
+        internal static PlayerUpgrade Get(string upgradeId) => Registered.FirstOrDefault(u => u.UpgradeId == upgradeId);
 
         /// <summary>Adds the upgrade's stats key and shop item, and the item's callback.</summary>
         public static PlayerUpgrade RegisterUpgrade(string upgradeId, int inShop)
@@ -83,7 +85,7 @@ namespace REPOLib.Modules
         public void Upgrade()
         {
             var avatar = SemiFunc.PlayerAvatarGetFromPhotonID(GetComponent<ItemToggle>().playerTogglePhotonID);
-            if (avatar.photonView.IsMine) Upgrades.PlayerUpgrades.First(u => u.UpgradeId == UpgradeId).AddLevel(avatar, 1);
+            if (avatar.photonView.IsMine) Upgrades.Get(UpgradeId).AddLevel(avatar, 1);
         }
     }
 }
