@@ -34,17 +34,17 @@ public class TeamPooledTests
         var lobby = new Lobby.Lobby();
         Cfg(lobby, "alice", Pooled);
         Run(lobby, "host alice\njoin bob\njoin carol\nwait 3");
-        Assert.Equal(new[] { "carol | panel: Health: 0" }, lobby.Run("panel carol"));
+        Assert.Contains("carol | panel:   Health: 0", lobby.Run("panel carol"));
         Run(lobby, "buy bob Health\nbuy bob Health\nbuy carol Health\nwait 3");
         // carol's panel stayed open: it was fetched again when the total changed.
-        Assert.Equal(new[] { "carol | panel: Health: 3" }, lobby.Run("panel carol"));
-        Assert.Equal(new[] { "alice | panel: Health: 3" }, lobby.Run("panel alice"));
+        Assert.Contains("carol | panel:   Health: 3", lobby.Run("panel carol"));
+        Assert.Contains("alice | panel:   Health: 3", lobby.Run("panel alice"));
         Run(lobby, "leave bob\nwait 3");
-        Assert.Equal(new[] { "carol | panel: Health: 1" }, lobby.Run("panel carol"));
+        Assert.Contains("carol | panel:   Health: 1", lobby.Run("panel carol"));
 
         var own = new Lobby.Lobby();
         Cfg(own, "alice", Pooled + "[Display]\nShowTeamPooledLevels = false\n");
         Run(own, "host alice\njoin bob\njoin carol\nwait 3\nbuy bob Health\nbuy carol Health\nwait 3");
-        Assert.Equal(new[] { "carol | panel: Health: 1" }, own.Run("panel carol"));
+        Assert.Contains("carol | panel: Health: 1", own.Run("panel carol"));
     }
 }

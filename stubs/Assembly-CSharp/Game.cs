@@ -183,11 +183,14 @@ public class GameDirector : MonoBehaviour
         return true;
     }
 
-    /// <summary>Opens the upgrade panel (a fetch) unless it is open already, and returns its text.</summary>
+    /// <summary>Opens the upgrade panel (a fetch) unless it is open already; returns its text, a column at a time, and its layout.</summary>
     public static string Panel()
     {
         if (StatsUI.instance == null) new GameObject("StatsUI").AddComponent<StatsUI>().Fetch();
-        return StatsUI.instance.upgradesText.text;
+        var columns = StatsUI.instance.gameObject.GetComponents<TextMeshProUGUI>().Where(c => c == StatsUI.instance.upgradesText || c.text != "").ToArray();
+        var text = StatsUI.instance.upgradesText;
+        return string.Join("\n", columns.Select(c => c.text)) + FormattableString.Invariant(
+            $"\nlayout: position {text.rectTransform.anchoredPosition.x},{text.rectTransform.anchoredPosition.y}, columns {columns.Length}, font size {text.fontSize}");
     }
 
     public static void Save() => StatsManager.instance.SaveGame("run.txt");
@@ -324,16 +327,19 @@ public class UpgradeStand : MonoBehaviour
     }
 }
 
-/// <summary>The upgrade panel: one line per upgrade the local player holds.</summary>
+/// <summary>The upgrade panel: one line per upgrade the local player holds, where the game lands it.</summary>
 public class StatsUI : MonoBehaviour
 {
     public static StatsUI instance;
     public TextMeshProUGUI upgradesText;
+    /// <summary>The HUD's stamina display ends this far below the top; below it this much height is free.</summary>
+    public float staminaBottom = 150f, freeHeight = 200f;
 
     private void Awake()
     {
         instance = this;
         upgradesText = gameObject.AddComponent<TextMeshProUGUI>();
+        upgradesText.rectTransform.anchoredPosition = new Vector2(20f, -400f);
     }
 
     public void Fetch()

@@ -50,6 +50,7 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() where T : class => components.FirstOrDefault(c => c is T && !c.destroyed) as T;
+        public T[] GetComponents<T>() where T : class => components.Where(c => c is T && !c.destroyed).Cast<T>().ToArray();
     }
 
     public class Component : Object
@@ -114,6 +115,17 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
     }
 
+    public struct Vector2
+    {
+        public float x, y;
+        public Vector2(float x, float y) { this.x = x; this.y = y; }
+    }
+
+    public class RectTransform : Component
+    {
+        public Vector2 anchoredPosition;
+    }
+
     public struct Rect
     {
         public float x, y, width, height;
@@ -156,5 +168,7 @@ namespace TMPro
     public class TextMeshProUGUI : UnityEngine.Behaviour
     {
         public string text = "";
+        public float fontSize = 20f;
+        public UnityEngine.RectTransform rectTransform { get; } = new();
     }
 }
