@@ -72,6 +72,11 @@ public sealed class Lobby
                     var value = (float)Get(words[1]).Call("Assembly-CSharp", "GameDirector", "Effect", SteamId(words[1]), rest);
                     Print($"{words[1]} | effect: {rest} = {value.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
                     break;
+                case "hit":
+                    Get(words[1]);
+                    foreach (var game in _games.Values.OrderBy(g => g.Name != words[1]).Where(g => g.Assemblies.Any(a => a.GetName().Name == "WesleysEnemies")))
+                        Print($"{game.Name} | health: " + game.Call("WesleysEnemies", "WesleysEnemies.VoodooDoll", "HitBy", SteamId(words[1])));
+                    break;
                 case "save": Get(words[1]).Call("Assembly-CSharp", "GameDirector", "Save"); break;
                 case "load": Get(words[1]).Call("Assembly-CSharp", "GameDirector", "Load"); break;
                 case "screen":

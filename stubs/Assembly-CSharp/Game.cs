@@ -119,8 +119,16 @@ public class PlayerAvatar : MonoBehaviour
     public PhotonView photonView;
     public string steamID, playerName;
     public bool deadSet;
+    public PlayerHealth playerHealth;
 
     public void PlayerDeath() => deadSet = true;
+}
+
+public class PlayerHealth : MonoBehaviour
+{
+    public int health = 100;
+
+    public void Hurt(int damage) => health -= damage;
 }
 
 /// <summary>An item in the world: who holds it now, and who grabbed it last.</summary>
@@ -244,6 +252,7 @@ public class GameDirector : MonoBehaviour
             view.Owner = player;
             var avatar = body.AddComponent<PlayerAvatar>();
             avatar.photonView = view;
+            avatar.playerHealth = body.AddComponent<PlayerHealth>();
             avatar.steamID = (string)player.CustomProperties["steamID"];
             avatar.playerName = player.NickName;
             Avatars.Add(avatar);
