@@ -136,7 +136,7 @@ public sealed class Lobby
         var stats = game.Read("Assembly-CSharp", "StatsManager", "instance");
         var all = (SortedDictionary<string, Dictionary<string, int>>)stats.GetType().GetField("dictionaryOfDictionaries").GetValue(stats);
         var names = _server.Actors.ToDictionary(a => a.UserId, a => a.NickName);
-        foreach (var pair in all.Where(p => upgrade == "" || p.Key == "playerUpgrade" + upgrade))
+        foreach (var pair in all.Where(p => upgrade == "" ? p.Key.StartsWith("playerUpgrade") : p.Key == "playerUpgrade" + upgrade))
             foreach (var level in pair.Value)
                 Print($"{game.Name} | {pair.Key} {names.GetValueOrDefault(level.Key, level.Key)} = {level.Value}");
     }
