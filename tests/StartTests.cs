@@ -52,4 +52,20 @@ public class StartTests
         Assert.Equal(2, Count(lines, "carol", "Using current host's upgrade compatibility settings"));
         Assert.Equal(1, Count(lines, "bob", "Using current host's upgrade compatibility settings"));
     }
+
+    [Fact]
+    public void ForgedOrMalformedStateIsIgnored()
+    {
+        var lobby = new Lobby.Lobby();
+        Run(lobby, "host alice\njoin bob\njoin carol\nwait 3");
+        var actors = lobby.Server.Actors.ToDictionary(a => a.NickName, a => a.Number);
+        void Send(string from, string kind, object payload) =>
+            lobby.Server.Raise(actors[from], 170, new object[] { "BSMUPGRADES_SYNC_2", kind, payload }, new[] { actors["carol"] }, 0);
+        // Targets from a client, and host rules with one flag too many (sharing off), change nothing.
+        Send("bob", "targets", new object[] { new[] { "alice", "bob", "carol" }.Select(Lobby.Lobby.SteamId).ToArray(), new[] { "playerUpgradeHealth" }, new[] { 5 } });
+        Send("alice", "config", new object[] { 1, "1.0.1", new bool[13], 2f, new string[0], new int[0], new bool[0], new int[0], new bool[0], new int[0] });
+        Run(lobby, "wait 0.5\nbuy bob Health\nwait 0.5");
+        Assert.Equal(1, GameUpgradeTests.Level(lobby, "carol", "Health", "alice"));
+        Assert.Equal(1, GameUpgradeTests.Level(lobby, "carol", "Health", "carol"));
+    }
 }
