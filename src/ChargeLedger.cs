@@ -11,8 +11,9 @@ namespace SharedUpgradesFix;
 /// <summary>
 /// The host's ledger of consumable charges: each real purchase grants one charge to every connected
 /// player, each player's own spending is recorded, and late or returning players get the grants they
-/// missed less their spending. Levels are only raised to what the ledger holds, so a spent charge is
-/// never refilled. The ledger lives in the game's stats, so it saves and loads with the run.
+/// missed less their spending. The host raises its levels to the ledger and clients hold every connected
+/// player at the host's count, so a spent charge is never refilled. A player without a row starts from
+/// the level the host's game holds. The ledger lives in the game's stats, so it saves and loads with the run.
 /// </summary>
 internal sealed class ChargeLedger : MonoBehaviour
 {
@@ -55,13 +56,22 @@ internal sealed class ChargeLedger : MonoBehaviour
 
     /// <summary>
     /// The ledger's tables in the game's stats: "bought" (the run's purchases), and per player
-    /// "seen" (purchases accounted for), "charges" (what they should hold) and "spent".
+    /// "seen" (purchases accounted for) and "charges" (what they should hold).
     /// </summary>
     private static Dictionary<string, int> Table(SortedDictionary<string, Dictionary<string, int>> stats, string key, string part)
     {
         var name = "chargeLedger " + part + " " + key;
         if (!stats.TryGetValue(name, out var table)) stats[name] = table = new Dictionary<string, int>(StringComparer.Ordinal);
         return table;
+    }
+
+    private static Dictionary<string, int> Charges(SortedDictionary<string, Dictionary<string, int>> stats, string key, IEnumerable<string> owners)
+    {
+        var charges = Table(stats, key, "charges");
+        stats.TryGetValue(key, out var levels);
+        foreach (var owner in owners)
+            if (!charges.ContainsKey(owner)) charges[owner] = levels == null ? 0 : Math.Max(0, Read(levels, owner));
+        return charges;
     }
 
     private static int Read(Dictionary<string, int> table, string owner) => table.TryGetValue(owner, out var value) ? value : 0;
@@ -102,7 +112,7 @@ internal sealed class ChargeLedger : MonoBehaviour
         if (HighestSync.Stats is not { } stats || !Catalog.TryGet(key, out var info)) return;
         var bought = Table(stats, key, "bought");
         int purchases = bought["run"] = Read(bought, "run") + 1;
-        var charges = Table(stats, key, "charges");
+        var charges = Charges(stats, key, HighestSync.Players().Keys);
         int modMax = HostRules.Bool("CapAtModMaxLevel", Plugin.CapAtModMaxLevel.Value) ? info.MaxLevel() : 0;
         foreach (var owner in HighestSync.Players().Keys)
         {
@@ -117,10 +127,8 @@ internal sealed class ChargeLedger : MonoBehaviour
     private static void RecordSpend(string key, string owner, int spent)
     {
         if (HighestSync.Stats is not { } stats) return;
-        var charges = Table(stats, key, "charges");
+        var charges = Charges(stats, key, new[] { owner });
         charges[owner] = ChargeLedgerModel.Spend(Read(charges, owner), spent);
-        var total = Table(stats, key, "spent");
-        total[owner] = Read(total, owner) + spent;
         Changed();
     }
 
@@ -157,7 +165,7 @@ internal sealed class ChargeLedger : MonoBehaviour
         {
             int purchases = Read(Table(stats, info.Key, "bought"), "run");
             var seen = Table(stats, info.Key, "seen");
-            var charges = Table(stats, info.Key, "charges");
+            var charges = Charges(stats, info.Key, owners);
             foreach (var owner in owners)
             {
                 int missed = purchases - Read(seen, owner);
@@ -167,7 +175,7 @@ internal sealed class ChargeLedger : MonoBehaviour
                     seen[owner] = purchases;
                     _changed = true;
                 }
-                Raise(info, owner, Read(charges, owner));
+                Hold(info, owner, Read(charges, owner));
             }
         }
         if (!_changed) return;
@@ -181,9 +189,11 @@ internal sealed class ChargeLedger : MonoBehaviour
     internal static void Send(int[] actors)
     {
         if (!PhotonNetwork.InRoom || !PhotonNetwork.IsMasterClient || HighestSync.Stats is not { } stats) return;
+        var owners = HighestSync.Players().Keys.ToArray();
         var rows = (from info in Catalog.All where Owns(info.Key)
-                    from owner in HighestSync.Players().Keys
-                    select (info.Key, owner, Read(Table(stats, info.Key, "charges"), owner))).Take(512).ToArray();
+                    let charges = Charges(stats, info.Key, owners)
+                    from owner in owners
+                    select (info.Key, owner, Read(charges, owner))).Take(512).ToArray();
         Net.SendConfig("charges", new object[] { rows.Select(r => r.Key).ToArray(), rows.Select(r => r.owner).ToArray(),
             rows.Select(r => r.Item3).ToArray() }, actors);
     }
@@ -200,14 +210,17 @@ internal sealed class ChargeLedger : MonoBehaviour
             charges.Any(charge => charge < 0)) return;
         var players = HighestSync.Players();
         for (int i = 0; i < keys.Length; i++)
-            if (Owns(keys[i]) && Catalog.TryGet(keys[i], out var info) && players.ContainsKey(owners[i])) Raise(info, owners[i], charges[i]);
+            if (Owns(keys[i]) && Catalog.TryGet(keys[i], out var info) && players.ContainsKey(owners[i])) Hold(info, owners[i], charges[i]);
     }
 
-    private static void Raise(UpgradeInfo info, string owner, int charges)
+    /// <summary>
+    /// The host only raises its levels; a client also lowers them to the host's count.
+    /// </summary>
+    private static void Hold(UpgradeInfo info, string owner, int charges)
     {
         if (HighestSync.Stats is not { } stats || !stats.TryGetValue(info.Key, out var levels)) return;
         int current = Math.Max(0, Read(levels, owner));
-        if (charges <= current) return;
+        if (charges == current || charges < current && PhotonNetwork.IsMasterClient) return;
         try { Applying = true; UpgradeAuthority.Apply(info, owner, current, charges); UpgradePanelRefresh.Request(); }
         catch (Exception error)
         {

@@ -32,6 +32,15 @@ public class ChargeLedgerTests
     }
 
     [Fact]
+    public void ClientsFollowTheHostsCountAndANewHostKeepsWhatPlayersHold()
+    {
+        var racing = Start("", Three + "buy carol Extra Life\nwait 3\nbuy alice Extra Life\ndie bob\nwait 6");
+        foreach (var viewer in new[] { "alice", "bob", "carol" }) Assert.Equal(1, Level(racing, viewer, "Extra Life", "bob"));
+        var migrated = Start("", Three + "buy bob Extra Life\nwait 3\nleave alice\nwait 4\nbuy bob Extra Life\nwait 4");
+        AssertEveryGame(migrated, "Extra Life", 2, "bob", "carol");
+    }
+
+    [Fact]
     public void LateAndReturningPlayersGetWhatTheyMissed()
     {
         var lobby = Start("", Three + "buy bob Extra Life\nwait 3\ndie carol\nwait 3\njoin dave$\nwait 3\nleave carol\nbuy alice Extra Life\nwait 3\njoin carol$\nwait 3");
