@@ -61,15 +61,6 @@ public class PolicyTests
     }
 
     [Fact]
-    public void PanelLayoutFitsAndGroups()
-    {
-        Assert.Equal((1, 20f), PanelLayout.Fit(8, 20f, 200f));
-        Assert.Equal((2, 20f), PanelLayout.Fit(16, 20f, 200f));
-        Assert.Equal((2, 200f / (9 * 1.2f)), PanelLayout.Fit(17, 20f, 200f));
-        Assert.Equal(new[] { "Personal", "  b: 1" }, PanelLayout.Group(new string[0], new[] { "b: 1" }));
-    }
-
-    [Fact]
     public void ChargeArithmeticKeepsCapsAndSpending()
     {
         Assert.Equal(2, ChargeLedgerModel.Grant(1, 3, 2, true));

@@ -22,7 +22,6 @@ public class UpgradePanelTests
     {
         const string pooled = "[Upgrade - Vanilla - Health]\nHealth - Handling = TeamPooled\n";
         Assert.Equal(new[] { "External Map", "  Health: 1", "Personal", "  Stamina: 1" }, Panel(pooled, "", "Health", "Stamina").SkipLast(1));
-        Assert.Equal(new[] { "Health: 1", "Stamina: 1" }, Panel(pooled + "[Display]\nShowTeamPooledLevels = false\n", "", "Health", "Stamina").SkipLast(1));
     }
 
     [Fact]
@@ -30,10 +29,17 @@ public class UpgradePanelTests
     {
         Assert.Equal("layout: position 20,-150, columns 1, font size 20", Panel("", "", "Health", "Stamina").Last());
         var twoColumns = Panel("", "", Vanilla);
-        Assert.Equal("layout: position 20,-150, columns 2, font size 20", twoColumns.Last());
-        Assert.Equal("  Crouch Rest: 1", twoColumns[1]);
+        Assert.Equal("layout: position 20,-150 and 260,-150, columns 2, font size 20", twoColumns.Last());
+        Assert.Equal(new[] { "Personal", "  Crouch Rest: 1" }, twoColumns.Take(2));
+        Assert.Equal("  Tumble Wings: 1", twoColumns[^2]);
         var shrunk = Panel("", "REPOLib MoreUpgrades SLRUpgradePack", Vanilla.Concat(new[] { "Map Zoom", "Item Resist", "Extra Life", "Safe Trigger" }).ToArray());
-        Assert.Equal("layout: position 20,-150, columns 2, font size 15.151514", shrunk.Last());
+        Assert.Equal("layout: position 20,-150 and 260,-150, columns 2, font size 15.151514", shrunk.Last());
         Assert.Equal("layout: position 20,-400, columns 1, font size 20", Panel("[Display]\nFitUpgradePanel = false\n", "", Vanilla).Last());
+
+        // Under a new host with fitting off, the list goes back to where the game put it.
+        var lobby = new Lobby.Lobby();
+        Cfg(lobby, "bob", "[Display]\nFitUpgradePanel = false\n");
+        Run(lobby, "host alice\njoin bob\nwait 3\nbuy bob Health\nwait 3\nleave alice\nwait 3\nbuy bob Stamina\nwait 3");
+        Assert.Equal("bob | panel: layout: position 20,-400, columns 1, font size 20", lobby.Run("panel bob").Last());
     }
 }

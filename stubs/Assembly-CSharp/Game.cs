@@ -195,10 +195,12 @@ public class GameDirector : MonoBehaviour
     public static string Panel()
     {
         if (StatsUI.instance == null) new GameObject("StatsUI").AddComponent<StatsUI>().Fetch();
-        var columns = StatsUI.instance.gameObject.GetComponents<TextMeshProUGUI>().Where(c => c == StatsUI.instance.upgradesText || c.text != "").ToArray();
         var text = StatsUI.instance.upgradesText;
+        var columns = UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>()
+            .Where(c => c.transform.parent == text.transform.parent && (c == text || c.text != "")).ToArray();
+        var positions = columns.Select(c => FormattableString.Invariant($"{c.rectTransform.anchoredPosition.x},{c.rectTransform.anchoredPosition.y}"));
         return string.Join("\n", columns.Select(c => c.text)) + FormattableString.Invariant(
-            $"\nlayout: position {text.rectTransform.anchoredPosition.x},{text.rectTransform.anchoredPosition.y}, columns {columns.Length}, font size {text.fontSize}");
+            $"\nlayout: position {string.Join(" and ", positions)}, columns {columns.Length}, font size {text.fontSize}");
     }
 
     public static void Save() => StatsManager.instance.SaveGame("run.txt");
@@ -347,7 +349,8 @@ public class StatsUI : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        upgradesText = gameObject.AddComponent<TextMeshProUGUI>();
+        upgradesText = new GameObject("Upgrades").AddComponent<TextMeshProUGUI>();
+        upgradesText.transform.parent = transform;
         upgradesText.rectTransform.anchoredPosition = new Vector2(20f, -400f);
     }
 

@@ -19,6 +19,24 @@ namespace UnityEngine
         }
 
         // Unity's comparison: a destroyed object equals null.
+        /// <summary>A copy of original's GameObject, each component copied field by field, under parent.</summary>
+        public static T Instantiate<T>(T original, Transform parent) where T : Component
+        {
+            var copy = new GameObject(original.gameObject.name);
+            copy.components.Clear();
+            foreach (var component in original.gameObject.components)
+            {
+                var clone = (Component)component.MemberwiseClone();
+                clone.gameObject = copy;
+                copy.components.Add(clone);
+            }
+            copy.transform.parent = parent;
+            return (T)copy.components[original.gameObject.components.IndexOf(original)];
+        }
+
+        public static T[] FindObjectsOfType<T>() where T : Component =>
+            GameObject.All.Select(go => go.GetComponent<T>()).Where(c => c != null).ToArray();
+
         public static bool operator ==(Object a, Object b)
         {
             bool aNull = a is null || a.destroyed, bNull = b is null || b.destroyed;
@@ -35,12 +53,16 @@ namespace UnityEngine
         internal static readonly List<GameObject> All = new();
         internal readonly List<Component> components = new();
 
-        public GameObject(string name = "GameObject") { this.name = name; All.Add(this); }
+        public GameObject(string name = "GameObject") { this.name = name; All.Add(this); AddComponent<RectTransform>(); }
+
+        public Transform transform => GetComponent<Transform>();
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type type)
         {
+            // As in Unity, a GameObject holds one Graphic, such as a text.
+            if (type == typeof(TMPro.TextMeshProUGUI) && GetComponent<TMPro.TextMeshProUGUI>() != null) return null;
             var component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
             component.name = name;
@@ -56,8 +78,9 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
+        public Transform transform => gameObject.transform;
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
-        // Objects here have no hierarchy, so the parent search is the object itself.
+        // Objects here have no children lists, so the parent search is the object itself.
         public T GetComponentInParent<T>() where T : class => gameObject.GetComponent<T>();
     }
 
@@ -121,7 +144,12 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
     }
 
-    public class RectTransform : Component
+    public class Transform : Component
+    {
+        public Transform parent { get; set; }
+    }
+
+    public class RectTransform : Transform
     {
         public Vector2 anchoredPosition;
     }
@@ -169,6 +197,6 @@ namespace TMPro
     {
         public string text = "";
         public float fontSize = 20f;
-        public UnityEngine.RectTransform rectTransform { get; } = new();
+        public UnityEngine.RectTransform rectTransform => (UnityEngine.RectTransform)transform;
     }
 }
