@@ -211,7 +211,7 @@ namespace SharedUpgradesFix {
     /// The "Max Level" entry of the MoreUpgrades item holding this upgrade, 0 without one.
     /// </summary>
     internal static int MaxLevel(object registered) {
-      if(_plugin==null||registered==null||_entries==null||!(_items?.GetValue(_plugin) is System.Collections.IEnumerable items))return 0;
+      if(_plugin==null||registered==null||_playerUpgrade==null||_entries==null||!(_items?.GetValue(_plugin) is System.Collections.IEnumerable items))return 0;
       foreach(object item in items)
         if(_playerUpgrade.GetValue(item)==registered)
           return (_entries.GetValue(item) as System.Collections.IDictionary)?["Max Level"] is ConfigEntry<int> max?Math.Max(0,max.Value):0;

@@ -32,7 +32,7 @@ public class Plugin : BaseUnityPlugin
     /// Used only to find the earlier plugin's config file. No patches or entries are registered
     /// under this id.
     /// </summary>
-    private const string LegacyGuid = "DorbeRo.SharedUpgradesPlusCompatibilityTweaks";
+    internal const string LegacyGuid = "DorbeRo.SharedUpgradesPlusCompatibilityTweaks";
     public const string Name = "SharedUpgrades - Mod Compatibility and QoL Focused";
     public const string Version = "1.0.1";
     /// <summary>

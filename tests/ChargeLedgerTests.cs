@@ -85,7 +85,7 @@ public class ChargeLedgerTests
         var lobby = Start("", Three + "buy bob Extra Life\nwait 3");
         var actors = lobby.Server.Actors.ToDictionary(a => a.NickName, a => a.Number);
         lobby.Server.Raise(actors["bob"], 170, new object[] { "BSMUPGRADES_SYNC_2", "charges",
-            new object[] { new[] { "playerUpgradeExtra Life" }, new[] { Lobby.Lobby.SteamId("carol") }, new[] { 5 } } }, new[] { actors["carol"] }, 0);
+            new object[] { new[] { "playerUpgradeExtra Life" }, new[] { Lobby.Lobby.SteamId("carol") }, new[] { 5 } } }, new[] { actors["carol"] });
         Run(lobby, "wait 1");
         Assert.Equal(1, Level(lobby, "carol", "Extra Life", "carol"));
     }

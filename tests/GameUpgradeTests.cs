@@ -85,8 +85,8 @@ public class GameUpgradeTests
     {
         var lobby = new Lobby.Lobby();
         Cfg(lobby, "alice", "[Overrides]\nTreatAsTeamPooled = Health\nNeverTreatAsTeamPooled = Speed\n[Reconciliation]\nExcludedUpgrades = Stamina\nCheckSeconds = 5\n",
-            "DorbeRo.SharedUpgradesPlusCompatibilityTweaks");
-        Assert.Equal(1, Count(Run(lobby, "host alice\nwait 1"), "alice", "Imported upgrade choices from DorbeRo.SharedUpgradesPlusCompatibilityTweaks.cfg"));
+            Plugin.LegacyGuid);
+        Assert.Equal(1, Count(Run(lobby, "host alice\nwait 1"), "alice", "Imported upgrade choices from " + Plugin.LegacyGuid + ".cfg"));
         var file = File.ReadAllText(Path.Combine(lobby.Data, "alice", "BepInEx", "config", Plugin.Guid + ".cfg"));
         foreach (var line in new[] { "CheckSeconds = 5", "Health - Handling = TeamPooled", "Speed - Handling = SharedPermanent", "Stamina - Handling = Consumable", "Range - Handling = Automatic" })
             Assert.Contains(line, file);
@@ -112,10 +112,12 @@ public class GameUpgradeTests
     }
 
     [Fact]
-    public void LoadingASaveDropsTheHostsTargets()
+    public void LoadingASaveOrANewRunDropsTheHostsTargets()
     {
         var lobby = new Lobby.Lobby();
         Run(lobby, "host alice\nbuy alice Health\nsave alice\nbuy alice Health\nload alice\nwait 5");
+        Assert.Equal(1, Level(lobby, "alice", "Health", "alice"));
+        Run(lobby, "reset alice\nwait 5\nbuy alice Health\nwait 3");
         Assert.Equal(1, Level(lobby, "alice", "Health", "alice"));
     }
 }

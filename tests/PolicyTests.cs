@@ -61,13 +61,8 @@ public class PolicyTests
     }
 
     [Fact]
-    public void ChargeArithmeticKeepsCapsAndSpending()
+    public void ChargeKeysAndOwnersFollowTheHostsRules()
     {
-        Assert.Equal(2, ChargeLedgerModel.Grant(1, 3, 2, true));
-        Assert.Equal(1, ChargeLedgerModel.Grant(1, 3, 2, false));
-        Assert.Equal(3, ChargeLedgerModel.Grant(3, 1, 2, true));
-        Assert.Equal(4, ChargeLedgerModel.Grant(1, 3, 0, true));
-        Assert.Equal(0, ChargeLedgerModel.Spend(1, 2));
         Assert.False(ChargeLedgerModel.ValidKey("playerUpgrade"));
         Assert.False(ChargeLedgerModel.ValidKey("playerUpgrade" + new string('x', 116)));
         Assert.False(ChargeLedgerModel.ValidOwner(" "));

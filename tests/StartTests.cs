@@ -35,6 +35,7 @@ public class StartTests
         var lines = Run(new Lobby.Lobby(), "host alice\njoin bob\nwait 12");
         Assert.Equal(1, Count(lines, "bob", "Using current host's upgrade compatibility settings (1.0.1)"));
         Assert.Equal(0, Count(lines, "alice", "Using current host's"));
+        Assert.Equal(0, Count(lines, "bob", "Waiting for host"));
     }
 
     [Fact]
@@ -42,7 +43,6 @@ public class StartTests
     {
         var lines = Run(new Lobby.Lobby(), "host alice vanilla\njoin bob\nwait 11");
         Assert.Equal(1, Count(lines, "bob", "Waiting for host upgrade settings"));
-        Assert.DoesNotContain(Run(new Lobby.Lobby(), "host alice\njoin bob\nwait 11"), l => l.Contains("Waiting for host"));
     }
 
     [Fact]
@@ -60,7 +60,7 @@ public class StartTests
         Run(lobby, "host alice\njoin bob\njoin carol\nwait 3");
         var actors = lobby.Server.Actors.ToDictionary(a => a.NickName, a => a.Number);
         void Send(string from, string kind, object payload) =>
-            lobby.Server.Raise(actors[from], 170, new object[] { "BSMUPGRADES_SYNC_2", kind, payload }, new[] { actors["carol"] }, 0);
+            lobby.Server.Raise(actors[from], 170, new object[] { "BSMUPGRADES_SYNC_2", kind, payload }, new[] { actors["carol"] });
         // Targets from a client, and host rules with one flag too many (sharing off), change nothing.
         Send("bob", "targets", new object[] { new[] { "alice", "bob", "carol" }.Select(Lobby.Lobby.SteamId).ToArray(), new[] { "playerUpgradeHealth" }, new[] { 5 } });
         Send("alice", "config", new object[] { 1, "1.0.1", new bool[13], 2f, new string[0], new int[0], new bool[0], new int[0], new bool[0], new int[0] });

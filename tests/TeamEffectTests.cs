@@ -65,7 +65,7 @@ public class TeamEffectTests
         foreach (var player in new[] { "alice", "bob" }) Cfg(lobby, player, "[Safe Trigger]\nChance Per Level = 0.5\n", "SolarAaron.SLRUpgradePack");
         Run(lobby, "host alice REPOLib SLRUpgradePack\njoin bob REPOLib SLRUpgradePack\nwait 3\nbuy bob Safe Trigger");
         Assert.Contains("alice | shop: Item Upgrade Safe Trigger x1", Run(lobby, "wait 3\nshop alice"));
-        Assert.Contains("alice | [Info   :SharedUpgrades - Mod Compatibility and QoL Focused] Shop stock left out Safe Trigger: nobody connected can use another copy.",
+        Assert.Contains($"alice | [Info   :{Plugin.Name}] Shop stock left out Safe Trigger: nobody connected can use another copy.",
             Run(lobby, "buy bob Safe Trigger\nwait 3\nshop alice"));
     }
 }

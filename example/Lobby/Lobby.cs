@@ -79,6 +79,7 @@ public sealed class Lobby
                     break;
                 case "save": Get(words[1]).Call("Assembly-CSharp", "GameDirector", "Save"); break;
                 case "load": Get(words[1]).Call("Assembly-CSharp", "GameDirector", "Load"); break;
+                case "reset": Get(words[1]).Call("Assembly-CSharp", "GameDirector", "Reset"); break;
                 case "screen":
                     foreach (var text in ((List<string>)Get(words[1]).Read("UnityEngine", "UnityEngine.GUI", "Drawn")).Distinct()) Print(words[1] + " | " + text);
                     break;

@@ -207,6 +207,8 @@ public class GameDirector : MonoBehaviour
 
     public static void Load() => StatsManager.instance.LoadGame("run.txt", new List<string>());
 
+    public static void Reset() => StatsManager.instance.ResetAllStats();
+
     public static readonly Dictionary<string, Func<PlayerAvatar, float>> Effects = new();
 
     /// <summary>Joins the room; the player's steam id goes with the player's properties.</summary>

@@ -40,21 +40,16 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        private readonly ConfigFile _file;
         private T _value;
-        internal ConfigEntry(ConfigFile file) { _file = file; }
 
-        public T Value
+        public T Value => _value;
+
+        /// <summary>A value from the file or the default, held to the acceptable range.</summary>
+        internal override object Boxed
         {
             get => _value;
-            set
-            {
-                _value = Description.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);
-                if (_file.SaveOnConfigSet) _file.Save();
-            }
+            set => _value = (T)(Description.AcceptableValues == null ? value : Description.AcceptableValues.Clamp(value));
         }
-
-        internal override object Boxed { get => _value; set => _value = (T)value; }
     }
 
     public class ConfigFile
@@ -79,7 +74,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
             if (_entries.TryGetValue((section, key), out var existing)) return (ConfigEntry<T>)existing;
-            var entry = new ConfigEntry<T>(this) { Section = section, Key = key, Description = description };
+            var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description };
             entry.Boxed = _orphans.Remove((section, key), out var raw) && TryParse(raw, typeof(T), out var read) ? read : defaultValue;
             _entries[(section, key)] = entry;
             if (SaveOnConfigSet) Save();

@@ -25,7 +25,7 @@ namespace ExitGames.Client.Photon
 
 namespace Photon.Realtime
 {
-    public enum ReceiverGroup { Others = 0, All = 1, MasterClient = 2 }
+    public enum ReceiverGroup { Others }
 
     public class RaiseEventOptions
     {
@@ -86,7 +86,7 @@ namespace Photon.Pun
         public static bool RaiseEvent(byte code, object content, RaiseEventOptions options, SendOptions send)
         {
             if (!InRoom) return false;
-            _server.Raise(_actor, code, content, options.TargetActors, (int)options.Receivers);
+            _server.Raise(_actor, code, content, options.TargetActors);
             return true;
         }
 

@@ -28,13 +28,12 @@ namespace PhotonServer
 
         public void Leave(int actor) { lock (_actors) _actors.RemoveAll(a => a.Number == actor); }
 
-        /// <summary>TargetActors win over the receiver group: 0 others, 1 all, 2 master.</summary>
-        public void Raise(int sender, byte code, object data, int[] targets, int group)
+        /// <summary>To the target actors, or without targets to everyone but the sender.</summary>
+        public void Raise(int sender, byte code, object data, int[] targets)
         {
             lock (_actors)
                 foreach (var actor in _actors)
-                    if (targets != null ? targets.Contains(actor.Number)
-                        : group == 1 || (group == 0 && actor.Number != sender) || (group == 2 && actor.Number == Master))
+                    if (targets != null ? targets.Contains(actor.Number) : actor.Number != sender)
                         actor.Inbox.Enqueue((code, sender, data));
         }
 

@@ -84,10 +84,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>() where T : class => gameObject.GetComponent<T>();
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled = true;
-    }
+    public class Behaviour : Component { }
 
     public class MonoBehaviour : Behaviour
     {
@@ -120,7 +117,7 @@ namespace UnityEngine
         public static void Quit() { foreach (var go in GameObject.All.ToArray()) Object.Destroy(go); }
 
         private static List<MonoBehaviour> Live() =>
-            GameObject.All.ToArray().SelectMany(go => go.components).OfType<MonoBehaviour>().Where(b => b != null && b.enabled).ToList();
+            GameObject.All.ToArray().SelectMany(go => go.components).OfType<MonoBehaviour>().Where(b => b != null).ToList();
     }
 
     public static class Debug { }
