@@ -18,7 +18,6 @@ namespace UnityEngine
             if (obj is not null) obj.destroyed = true;
         }
 
-        // Unity's comparison: a destroyed object equals null.
         /// <summary>A copy of original's GameObject, each component copied field by field, under parent.</summary>
         public static T Instantiate<T>(T original, Transform parent) where T : Component
         {
@@ -37,6 +36,7 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Component =>
             GameObject.All.Select(go => go.GetComponent<T>()).Where(c => c != null).ToArray();
 
+        // Unity's comparison: a destroyed object equals null.
         public static bool operator ==(Object a, Object b)
         {
             bool aNull = a is null || a.destroyed, bNull = b is null || b.destroyed;
@@ -80,8 +80,7 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
-        // Objects here have no children lists, so the parent search is the object itself.
-        public T GetComponentInParent<T>() where T : class => gameObject.GetComponent<T>();
+        public T GetComponentInParent<T>() where T : class => gameObject.GetComponent<T>() ?? transform.parent?.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component { }
