@@ -165,7 +165,7 @@ internal sealed class TeamUpgradeDisplay : MonoBehaviour
     {
         var values = new Dictionary<string, int>();
         var dictionaries = StatsManager.instance == null
-            ? null : StatsDictionaries!.GetValue(StatsManager.instance)
+            ? null : StatsDictionaries?.GetValue(StatsManager.instance)
                 as SortedDictionary<string, Dictionary<string, int>>;
         if (dictionaries is null) return values;
         foreach (var upgrade in Catalog.All)
