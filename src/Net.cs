@@ -5,14 +5,10 @@ using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
-using TMPro;
-using Debug = UnityEngine.Debug;
-using BepInEx;
 
 namespace SharedUpgradesFix
 {
@@ -46,17 +42,17 @@ namespace SharedUpgradesFix
                     if (data == null || data.Length < 3 || data[0] as string != SyncMagic) return;
                     // Config and config requests are handled before the Ready gate, because rules
                     // must arrive before any other state is accepted.
-                    if (data[1] is string kind && kind == "config" && data.Length == 3) { HostRules.Receive(e.Sender, data[2]); return; }
-                    if (data[1] is string request && data[2] is int version && request == "configrequest" && data.Length == 3 && version == 1) { HostRules.ReceiveRequest(e.Sender); return; }
+                    if (data[1] as string == "config" && data.Length == 3) { HostRules.Receive(e.Sender, data[2]); return; }
+                    if (data[1] as string == "configrequest" && data[2] is int version && data.Length == 3 && version == 1) { HostRules.ReceiveRequest(e.Sender); return; }
                     // Ledger, report and pool messages are dropped until host rules have been
                     // received.
                     if (!HostRules.Ready) return;
-                    if (data[1] is string ledger && ledger == "charges" && data.Length == 3) ChargeLedger.ReceiveState(e.Sender, data[2]);
-                    else if (data[1] is string purchase && purchase == "chargebuy" && data.Length == 3) ChargeLedger.ReceivePurchase(e.Sender, data[2]);
-                    else if (data[1] is string spent && spent == "chargespent" && data.Length == 3) ChargeLedger.ReceiveSpend(e.Sender, data[2]);
-                    else if (data[1] is string report && report == "report" && data.Length == 5 && data[2] is string id) HighestSync.ReceiveReport(e.Sender, id, Decode(data[3], data[4]));
-                    else if (data[1] is string contribution && contribution == "poolreport" && data.Length == 5 && data[2] is string poolId) TeamContributionSync.ReceiveReport(e.Sender, poolId, Decode(data[3], data[4]));
-                    else if (data[1] is string state && state == "poolstate" && data.Length == 3 && PhotonNetwork.MasterClient != null && e.Sender == PhotonNetwork.MasterClient.ActorNumber && data[2] is object[] rows && rows.Length <= 32)
+                    if (data[1] as string == "charges" && data.Length == 3) ChargeLedger.ReceiveState(e.Sender, data[2]);
+                    else if (data[1] as string == "chargebuy" && data.Length == 3) ChargeLedger.ReceivePurchase(e.Sender, data[2]);
+                    else if (data[1] as string == "chargespent" && data.Length == 3) ChargeLedger.ReceiveSpend(e.Sender, data[2]);
+                    else if (data[1] as string == "report" && data.Length == 5 && data[2] is string id) HighestSync.ReceiveReport(e.Sender, id, Decode(data[3], data[4]));
+                    else if (data[1] as string == "poolreport" && data.Length == 5 && data[2] is string poolId) TeamContributionSync.ReceiveReport(e.Sender, poolId, Decode(data[3], data[4]));
+                    else if (data[1] as string == "poolstate" && data.Length == 3 && PhotonNetwork.MasterClient != null && e.Sender == PhotonNetwork.MasterClient.ActorNumber && data[2] is object[] rows && rows.Length <= 32)
                         foreach (object obj in rows) {
                             // Each row is [id, keys, values]. A malformed row is skipped without
                             // dropping the rest. The batch itself is accepted only from the master
@@ -64,8 +60,8 @@ namespace SharedUpgradesFix
                             if (!(obj is object[] row) || row.Length != 3 || !(row[0] is string rowId)) continue;
                             TeamContributionSync.ReceiveState(e.Sender, rowId, Decode(row[1], row[2]));
                         }
-                    else if (data[1] is string totals && totals == "pooled" && data.Length == 4) TeamUpgradeDisplay.ReceiveHostTotals(e.Sender, Decode(data[2], data[3]));
-                    else if (data[1] is string update && update == "targets" && data.Length == 3) HighestSync.ReceiveTargets(e.Sender, data[2]);
+                    else if (data[1] as string == "pooled" && data.Length == 4) TeamUpgradeDisplay.ReceiveHostTotals(e.Sender, Decode(data[2], data[3]));
+                    else if (data[1] as string == "targets" && data.Length == 3) HighestSync.ReceiveTargets(e.Sender, data[2]);
                 } catch (Exception ex) { Plugin.Debug("State message ignored: " + ex.GetBaseException().Message); }
                 // Sync messages stop here, so they never reach the pop-up path.
                 return;
@@ -136,14 +132,14 @@ namespace SharedUpgradesFix
     }
     internal static class PermanentPickups
     {
-        static readonly Dictionary<System.Reflection.MethodBase, string> Vanilla = new Dictionary<System.Reflection.MethodBase, string>();
+        static readonly Dictionary<MethodBase, string> Vanilla = new Dictionary<MethodBase, string>();
         static readonly string[] VanillaTypes = { "ItemUpgradeDeathHeadBattery", "ItemUpgradeMapPlayerCount", "ItemUpgradePlayerCrouchRest", "ItemUpgradePlayerEnergy", "ItemUpgradePlayerExtraJump", "ItemUpgradePlayerGrabRange", "ItemUpgradePlayerGrabStrength", "ItemUpgradePlayerGrabThrow", "ItemUpgradePlayerHealth", "ItemUpgradePlayerSprintSpeed", "ItemUpgradePlayerTumbleClimb", "ItemUpgradePlayerTumbleLaunch", "ItemUpgradePlayerTumbleWings" };
         static PropertyInfo _repoId;
         static ItemUpgrade _item;
         /// <summary>
         /// Weak keys mean receipts never keep destroyed items alive.
         /// </summary>
-        static System.Runtime.CompilerServices.ConditionalWeakTable<ItemUpgrade, Receipt> _accepted = new System.Runtime.CompilerServices.ConditionalWeakTable<ItemUpgrade, Receipt>();
+        static ConditionalWeakTable<ItemUpgrade, Receipt> _accepted = new ConditionalWeakTable<ItemUpgrade, Receipt>();
         static object _room;
         static bool _warned;
         static readonly FieldInfo TogglePlayer = AccessTools.Field(typeof(ItemToggle), "playerTogglePhotonID");
@@ -208,7 +204,7 @@ namespace SharedUpgradesFix
         /// Returning false skips the original. Methods not in the map, or not claimed, run
         /// natively.
         /// </summary>
-        static bool VanillaUse(Component __instance, System.Reflection.MethodBase __originalMethod)
+        static bool VanillaUse(Component __instance, MethodBase __originalMethod)
         { return !Vanilla.TryGetValue(__originalMethod, out string key) || !Claim(__instance, key); }
         static bool RepoUse(Component __instance)
         {
@@ -237,7 +233,7 @@ namespace SharedUpgradesFix
                 if (!PhotonNetwork.IsMasterClient) return true;
                 // Receipts are reset whenever the room object changes, so entries never carry over
                 // between rooms.
-                if (!ReferenceEquals(_room, room)) { _accepted = new System.Runtime.CompilerServices.ConditionalWeakTable<ItemUpgrade, Receipt>(); _room = room; }
+                if (!ReferenceEquals(_room, room)) { _accepted = new ConditionalWeakTable<ItemUpgrade, Receipt>(); _room = room; }
                 // The same item with the same view ID was already accepted, so a repeated callback
                 // is suppressed again. A different view ID means the entry is stale and is
                 // replaced.
