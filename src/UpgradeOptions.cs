@@ -133,8 +133,8 @@ internal static class UpgradeOptions
             return HostRules.TryRule(info.Key, out var rule)
                 ? rule.Handling : UpgradeHandling.Consumable;
         var entry = Get(info);
-        var confrigured = entry?.Handling!.Value ?? UpgradeHandling.Automatic;
-        if (confrigured != UpgradeHandling.Automatic) return confrigured;
+        var configured = entry?.Handling!.Value ?? UpgradeHandling.Automatic;
+        if (configured != UpgradeHandling.Automatic) return configured;
         return Catalog.AutomaticPooled(info)
             ? UpgradeHandling.TeamPooled : UpgradeHandling.SharedPermanent;
     }
