@@ -68,12 +68,12 @@ internal static class UpgradeAuthority
             }
         }
         var type = repo?.GetType("REPOLib.Modules.PlayerUpgrade");
-        var method2 = type is null ? null : AccessTools.DeclaredMethod(
+        var applyUpgrade = type is null ? null : AccessTools.DeclaredMethod(
             type, "ApplyUpgrade", new[] { typeof(string), typeof(int) });
-        if (method2 is not null && !method2.IsStatic && method2.ReturnType == typeof(void))
+        if (applyUpgrade is not null && !applyUpgrade.IsStatic && applyUpgrade.ReturnType == typeof(void))
         {
-            harmony.Patch(method2, postfix: new HarmonyMethod(typeof(UpgradeAuthority), nameof(RepoChanged)));
-            _repoApply = method2;
+            harmony.Patch(applyUpgrade, postfix: new HarmonyMethod(typeof(UpgradeAuthority), nameof(RepoChanged)));
+            _repoApply = applyUpgrade;
         }
         // Host sync state is dropped whenever stats are reset or a save is loaded.
         harmony.Patch(AccessTools.DeclaredMethod(typeof(StatsManager), nameof(StatsManager.ResetAllStats)),
