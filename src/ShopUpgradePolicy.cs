@@ -33,11 +33,11 @@ internal static class ShopUpgradePolicy
     // Copies left until the lowest connected player has enough. Missing data means no cap.
     internal static int Room(int enough, IEnumerable<int> levels)
     {
-        // Despite its name, this holds the lowest level, with negatives counted as 0. Example:
-        // Room(5, [3, 1]) gives 4. No levels give 5, and the result never drops below 0.
-        var highest = int.MaxValue;
-        foreach (var level in levels) highest = Math.Min(highest, Math.Max(0, level));
-        return highest == int.MaxValue ? enough : Math.Max(0, enough - highest);
+        // The lowest level, with negatives counted as 0. Example: Room(5, [3, 1]) gives 4. No
+        // levels give 5, and the result never drops below 0.
+        var lowest = int.MaxValue;
+        foreach (var level in levels) lowest = Math.Min(lowest, Math.Max(0, level));
+        return lowest == int.MaxValue ? enough : Math.Max(0, enough - lowest);
     }
 
     // First level whose chance reaches 100%, searching up to SearchLimit; zero if none.
