@@ -128,7 +128,7 @@ namespace SharedUpgradesFix {
         rule.Allow=allow[i];rule.Cap=cap[i];rule.ShareCap=shareCap[i];
         // Charges need the host to mark the upgrade consumable and allowed, with the host's
         // TrackConsumableCharges flag on.
-        rule.Charges=charges[i]&&allow[i]&&requested==UpgradeHandling.Consumable&&flags[System.Array.IndexOf(Names,"TrackConsumableCharges")];
+        rule.Charges=charges[i]&&allow[i]&&requested==UpgradeHandling.Consumable&&flags[Array.IndexOf(Names,"TrackConsumableCharges")];
         next.Add(key,rule);
       }
       bool first=_rules==null;
