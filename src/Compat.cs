@@ -106,14 +106,14 @@ namespace SharedUpgradesFix {
     internal static bool Receive(int sender,object raw) {
       Session();
       if(!_remoteSession||_host==0||sender!=_host)return false;
-      object[] d=raw as object[];if(d==null||d.Length!=10||!(d[0] is int)||(int)d[0]!=1)return false;
-      string release=d[1] as string;if(release==null||release.Length>32)return false;
-      bool[] flags=d[2] as bool[];if(flags==null||flags.Length!=Names.Length)return false;
-      if(!(d[3] is float))return false;float interval=(float)d[3];
+      object[] data=raw as object[];if(data==null||data.Length!=10||!(data[0] is int)||(int)data[0]!=1)return false;
+      string release=data[1] as string;if(release==null||release.Length>32)return false;
+      bool[] flags=data[2] as bool[];if(flags==null||flags.Length!=Names.Length)return false;
+      if(!(data[3] is float))return false;float interval=(float)data[3];
       if(float.IsNaN(interval)||float.IsInfinity(interval)||interval<1f||interval>30f)return false;
-      string[] keys=d[4] as string[];int[] handling=d[5] as int[];bool[] allow=d[6] as bool[];
-      int[] cap=d[7] as int[];bool[] charges=d[8] as bool[];
-      int[] shareCap=d[9] as int[];
+      string[] keys=data[4] as string[];int[] handling=data[5] as int[];bool[] allow=data[6] as bool[];
+      int[] cap=data[7] as int[];bool[] charges=data[8] as bool[];
+      int[] shareCap=data[9] as int[];
       if(keys==null||handling==null||allow==null||cap==null||charges==null||shareCap==null||charges.Length!=keys.Length||keys.Length>512||handling.Length!=keys.Length||allow.Length!=keys.Length||
         cap.Length!=keys.Length||shareCap.Length!=keys.Length)return false;
       var next=new Dictionary<string,Rule>(StringComparer.Ordinal);
